@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using SolnoRen.Models.Messages;
 
-namespace SolnoRen.BOL
+namespace SolnoRen.BOL.Messages
 {
     /// <summary>
     /// Helpers for message lifetime choices and for the text shown for expiry times.

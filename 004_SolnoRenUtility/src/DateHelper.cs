@@ -103,9 +103,9 @@ namespace SolnoRen.Utility
                 {
                     uiHourString = "12";
                 }
-                // Only the day of the year is compared, so the same date in a different year also
-                // counts as today.
-                if (DateTime.Now.DayOfYear == messageDateTime.DayOfYear)
+                // The whole date is compared, so the same day of another year does not count as
+                // today.
+                if (DateTime.Now.Date == messageDateTime.Date)
                 {
                     returnString = string.Format("{0}:{1}{2}", uiHourString, messageDateTime.Minute.ToString().PadLeft(2, '0'), amPmString);
                 }

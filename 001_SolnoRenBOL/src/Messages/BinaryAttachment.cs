@@ -8,7 +8,6 @@ using SolnoRen.Models.Messages;
 using SolnoRen.Models.OAuth;
 using SolnoRen.Models.User;
 using SolnoRen.Utility;
-using SolnoRen.BOL.Support;
 using SolnoRen.BOL.Interfaces;
 
 using SolnoRen.BOL.User;

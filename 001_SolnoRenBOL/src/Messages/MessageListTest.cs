@@ -1,6 +1,5 @@
 using SolnoRen.Models.Messages;
 using System.Windows.Threading;
-using SolnoRen.Models.Result;
 
 namespace SolnoRen.BOL.Messages
 {
