@@ -1,7 +1,10 @@
 // Stand-in for the Windows Phone 7.1 runtime (System.Windows): a plain replacement with only the
 // types and members that the built code calls, so that it runs off the phone.
 using System.Collections.Generic;
+using System.Globalization;
+using System.Windows.Media;
 using System.Windows.Threading;
+using System.Xml.Linq;
 
 namespace System.Windows
 {
@@ -108,6 +111,8 @@ namespace System.Windows
         public Application()
         {
             Resources = new ResourceDictionary();
+            // The phone's theme resource, here the dark theme's white foreground.
+            Resources.Add("PhoneForegroundColor", Color.FromArgb(255, 255, 255, 255));
             Current = this;
         }
 
@@ -122,5 +127,37 @@ namespace System.Windows
         /// The root of the visual tree (the phone's frame).
         /// </summary>
         public UIElement RootVisual { get; set; }
+
+        /// <summary>
+        /// Reads the application's XAML file and puts each keyed sys:String, sys:Boolean and
+        /// sys:Int32 resource into the application's resources, as the phone does on start.
+        /// </summary>
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            string path = resourceLocator.IsAbsoluteUri ? resourceLocator.LocalPath : resourceLocator.OriginalString;
+            XNamespace xaml = "http://schemas.microsoft.com/winfx/2006/xaml";
+            XDocument document = XDocument.Load(path);
+            ResourceDictionary resources = ((Application)component).Resources;
+            foreach (XElement resource in document.Root.Descendants())
+            {
+                XAttribute key = resource.Attribute(xaml + "Key");
+                if (key == null || resource.Name.NamespaceName != "clr-namespace:System;assembly=mscorlib")
+                {
+                    continue;
+                }
+                switch (resource.Name.LocalName)
+                {
+                    case "String":
+                        resources[key.Value] = resource.Value;
+                        break;
+                    case "Boolean":
+                        resources[key.Value] = bool.Parse(resource.Value);
+                        break;
+                    case "Int32":
+                        resources[key.Value] = int.Parse(resource.Value, CultureInfo.InvariantCulture);
+                        break;
+                }
+            }
+        }
     }
 }
