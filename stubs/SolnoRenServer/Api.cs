@@ -154,5 +154,54 @@ namespace SolnoRenServer
                 membership_tokens = new[] { new { token = account.MembershipToken } }
             };
         }
+
+        /// <summary>
+        /// A phone that has no account, as a friend account with no membership token.
+        /// </summary>
+        public static object PhoneAccountJson(string phone, string displayName)
+        {
+            return new
+            {
+                friend_key = phone,
+                username = (string)null,
+                phone = phone,
+                display_name = displayName,
+                membership_tokens = new object[0]
+            };
+        }
+
+        public static object FriendJson(ServerFriend friend)
+        {
+            return new
+            {
+                id = friend.Id,
+                alias = friend.Alias,
+                status = friend.Status,
+                created_on = friend.CreatedOn,
+                friend = friend.Account != null ? FriendAccountJson(friend.Account) : PhoneAccountJson(friend.Phone, friend.DisplayName)
+            };
+        }
+
+        /// <summary>
+        /// A message as either side sees it, after the expiry rule; call under the store's lock.
+        /// </summary>
+        public static object MessageJson(ServerStore store, ServerMessage message)
+        {
+            store.ExpireIfDue(message);
+            ServerAccount recipient = store.RecipientOf(message);
+            return new
+            {
+                id = message.Id,
+                expire_in = Math.Max(0, Math.Round((message.ExpiresOn - DateTime.UtcNow).TotalSeconds)),
+                time_to_live = message.TimeToLive,
+                delete_on_read = message.DeleteOnRead,
+                sender = FriendAccountJson(message.Sender),
+                recipient = recipient != null ? FriendAccountJson(recipient) : PhoneAccountJson(message.RecipientPhone, message.RecipientDisplayName),
+                message = message.Body,
+                created_on = DateString(message.CreatedOn),
+                status = message.Status,
+                binary_mimetype = message.BinaryMimetype
+            };
+        }
     }
 }

@@ -37,6 +37,8 @@ namespace SolnoRenServer
 
             WebApplication app = builder.Build();
             AccountApi.Map(app);
+            FriendApi.Map(app);
+            MessageApi.Map(app);
             PushApi.Map(app);
             return app;
         }

@@ -31,6 +31,48 @@ namespace SolnoRenServer
     }
 
     /// <summary>
+    /// A friend of the owner: an account, or a phone that was invited and has no account.
+    /// </summary>
+    public class ServerFriend
+    {
+        public long Id { get; set; }
+        public long OwnerId { get; set; }
+        public ServerAccount Account { get; set; }
+        public string Phone { get; set; }
+        public string DisplayName { get; set; }
+        public string Alias { get; set; }
+        public string Status { get; set; }
+        public string CreatedOn { get; set; }
+    }
+
+    public class ServerMessage
+    {
+        public long Id { get; set; }
+        public ServerAccount Sender { get; set; }
+        /// <summary>
+        /// Null for a message to a phone that had no account when it was sent.
+        /// </summary>
+        public ServerAccount Recipient { get; set; }
+        public string RecipientPhone { get; set; }
+        public string RecipientDisplayName { get; set; }
+        public string Body { get; set; }
+        /// <summary>
+        /// In minutes.
+        /// </summary>
+        public long TimeToLive { get; set; }
+        public string DeleteOnRead { get; set; }
+        public DateTime CreatedOn { get; set; }
+        public DateTime ExpiresOn { get; set; }
+        public string Status { get; set; }
+        public string BinaryMimetype { get; set; }
+        public string BinaryMessage { get; set; }
+        /// <summary>
+        /// The ids of the accounts that deleted the message from their conversation.
+        /// </summary>
+        public List<long> DeletedBy { get; set; }
+    }
+
+    /// <summary>
     /// Everything the server holds; callers take Lock while they read or change it.
     /// </summary>
     public class ServerStore
@@ -42,6 +84,8 @@ namespace SolnoRenServer
             Settings = settings;
             Lock = new object();
             Accounts = new List<ServerAccount>();
+            Friends = new List<ServerFriend>();
+            Messages = new List<ServerMessage>();
             ClientLogs = new List<string>();
             Devices = new Dictionary<string, string>();
             TileCounts = new Dictionary<string, int>();
@@ -52,6 +96,10 @@ namespace SolnoRenServer
         public object Lock { get; private set; }
 
         public List<ServerAccount> Accounts { get; private set; }
+
+        public List<ServerFriend> Friends { get; private set; }
+
+        public List<ServerMessage> Messages { get; private set; }
 
         public List<string> ClientLogs { get; private set; }
 
@@ -92,6 +140,58 @@ namespace SolnoRenServer
         public ServerAccount FindByLoginToken(string loginToken)
         {
             return Accounts.Find(account => account.LoginToken == loginToken);
+        }
+
+        public ServerAccount FindByMembershipToken(string membershipToken)
+        {
+            return Accounts.Find(account => account.MembershipToken == membershipToken);
+        }
+
+        /// <summary>
+        /// The recipient account; a message to a phone reaches an account created later with it.
+        /// </summary>
+        public ServerAccount RecipientOf(ServerMessage message)
+        {
+            return message.Recipient ?? (string.IsNullOrEmpty(message.RecipientPhone) ? null : FindAccount(null, message.RecipientPhone));
+        }
+
+        /// <summary>
+        /// Records a message from the sender, to an account or else to a phone.
+        /// </summary>
+        public ServerMessage AddMessage(ServerAccount sender, ServerAccount recipient, string recipientPhone, string recipientDisplayName, string body, long timeToLive, string deleteOnRead)
+        {
+            DateTime now = DateTime.UtcNow;
+            ServerMessage message = new ServerMessage
+            {
+                Id = NextId(),
+                Sender = sender,
+                Recipient = recipient,
+                RecipientPhone = recipient == null ? recipientPhone : recipient.Phone,
+                RecipientDisplayName = recipientDisplayName,
+                Body = body,
+                TimeToLive = timeToLive,
+                DeleteOnRead = deleteOnRead,
+                CreatedOn = now,
+                ExpiresOn = now.AddMinutes(timeToLive),
+                Status = "New",
+                DeletedBy = new List<long>()
+            };
+            Messages.Add(message);
+            return message;
+        }
+
+        /// <summary>
+        /// A message past its expiry becomes New-Expired, or Expired once delivered, and loses its
+        /// text and photo.
+        /// </summary>
+        public void ExpireIfDue(ServerMessage message)
+        {
+            if (DateTime.UtcNow >= message.ExpiresOn && message.Status != "New-Expired" && message.Status != "Expired")
+            {
+                message.Status = message.Status == "New" ? "New-Expired" : "Expired";
+                message.Body = "";
+                message.BinaryMessage = null;
+            }
         }
     }
 }
