@@ -84,10 +84,18 @@ namespace SolnoRen.Tests
         /// </summary>
         public string Call(HttpMethod method, string path, string body, HttpStatusCode expectedStatus)
         {
+            return Call(LoginToken, method, path, body, expectedStatus);
+        }
+
+        /// <summary>
+        /// Makes the call as the account with that login token, or none, and checks its status.
+        /// </summary>
+        public static string Call(string loginToken, HttpMethod method, string path, string body, HttpStatusCode expectedStatus)
+        {
             HttpRequestMessage request = new HttpRequestMessage(method, TestSetup.ServerUrl + path);
-            if (LoginToken != null)
+            if (loginToken != null)
             {
-                request.Headers.TryAddWithoutValidation("Authorization", "OAuth " + Convert.ToBase64String(Encoding.UTF8.GetBytes(LoginToken)));
+                request.Headers.TryAddWithoutValidation("Authorization", "OAuth " + Convert.ToBase64String(Encoding.UTF8.GetBytes(loginToken)));
             }
             if (body != null)
             {

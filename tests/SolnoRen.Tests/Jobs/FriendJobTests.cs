@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using SolnoRen.BOL.Friends;
+using SolnoRen.BOL.Messages;
+using SolnoRen.BOL.User;
+using SolnoRen.Models;
+using SolnoRen.Models.Friends;
+using SolnoRen.Models.Messages;
+using SolnoRen.Utility;
+using SolnoRenServer;
+using WelriTor.Class_Library;
+using Xunit;
+
+namespace SolnoRen.Tests.Jobs
+{
+    public class FriendJobTests
+    {
+        private static FriendModel AddFriend(OtherPhone other)
+        {
+            WebResponseModel response = Friend.CreateFriend(new FriendAccountModel { username = other.Username });
+            Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+            return (FriendModel)response.ResponseObject;
+        }
+
+        /// <summary>
+        /// The server's record of the other phone as my friend, or null.
+        /// </summary>
+        private static ServerFriend ServerFriendOf(OtherPhone other)
+        {
+            lock (TestSetup.Store.Lock)
+            {
+                long myId = TestSetup.Store.FindAccount(Account.GetCurrentAccount().username, null).Id;
+                return TestSetup.Store.Friends.Find(friend => friend.Account == other.Account && friend.OwnerId == myId);
+            }
+        }
+
+        [Fact]
+        public void AddAFriendFoundByUsername()
+        {
+            Me.SignUpAndStart();
+            OtherPhone fay = OtherPhone.Create("Fay Friend", true);
+
+            FriendAccountModel found = Account.ContactCheck(new FriendAccountModel { username = fay.Username, phone = "" });
+            Assert.Equal(fay.MembershipToken, found.membership_tokens[0].token);
+            Assert.True(Friend.IsValidFriendModel(AddFriend(fay)));
+
+            FriendViewModel listed = TestSetup.OnUi(() => Friend.GetUIFriendsList()).Single(friend => friend.key == fay.MembershipToken);
+            Assert.Equal("Fay Friend", listed.alias);
+            Assert.Equal("(" + fay.Username + ")", listed.username);
+        }
+
+        [Fact]
+        public void BackgroundSyncAddsServerFriendsAndUpdatesDisplayNamesKeepingTheAlias()
+        {
+            TestSetup.OnUi(() => AppManager.Logout());
+            Me.Create(Me.NewAccountParams());
+            OtherPhone sam = OtherPhone.Create("Sam", true);
+            OtherPhone.Call(Account.GetCurrentAccount().login_tokens[0].token, HttpMethod.Put, "/api/v2/friend", "friend_username=" + sam.Username, HttpStatusCode.Created);
+
+            TestSetup.OnUi(() => AppManager.Init());
+            TestSetup.WaitUntil(() => Friend.GetAllFriends().ContainsKey(sam.MembershipToken));
+
+            FriendModel stored = Friend.GetFriendByKey(sam.MembershipToken);
+            Friend.UpdateFriend(new FriendModel { id = stored.id, alias = "Samwise", friend = stored.friend });
+            sam.Call(HttpMethod.Put, "/api/v2/account", "display_name=Sam%20Changed", HttpStatusCode.OK);
+
+            TestSetup.WaitUntil(() => Friend.GetFriendByKey(sam.MembershipToken).friend.display_name == "Sam Changed", 45);
+            Assert.Equal("Samwise", Friend.GetAlias(sam.MembershipToken));
+        }
+
+        [Fact]
+        public void SetAnAliasLocallyAndOnTheServer()
+        {
+            Me.SignUpAndStart();
+            OtherPhone fay = OtherPhone.Create("Fay", true);
+            FriendModel stored = AddFriend(fay);
+
+            WebResponseModel response = Friend.UpdateFriend(new FriendModel { id = stored.id, alias = "Fay + Co", friend = stored.friend });
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("Fay + Co", Friend.GetAlias(fay.MembershipToken));
+            Assert.Equal("Fay + Co", ServerFriendOf(fay).Alias);
+        }
+
+        [Fact]
+        public void DeleteAFriendAndLeaveTheListAsItWasForAnUnknownOne()
+        {
+            Me.SignUpAndStart();
+            OtherPhone fay = OtherPhone.Create("Fay", true);
+            OtherPhone gus = OtherPhone.Create("Gus", true);
+            AddFriend(fay);
+            AddFriend(gus);
+
+            Assert.Equal(HttpStatusCode.NoContent, Friend.DeleteFriend(fay.MembershipToken).StatusCode);
+            Assert.False(Friend.GetAllFriends().ContainsKey(fay.MembershipToken));
+            Assert.Null(ServerFriendOf(fay));
+
+            Assert.Equal(HttpStatusCode.NotFound, Friend.DeleteFriend("unknown-key").StatusCode);
+            Assert.Equal(new[] { gus.MembershipToken }, Friend.GetAllFriends().Keys.ToArray());
+        }
+
+        [Fact]
+        public void InviteAPhoneNumber()
+        {
+            Me.SignUpAndStart();
+            string phone = OtherPhone.UniquePhone();
+
+            Assert.True(Friend.SendInvitation(new InviteFriendParamsModel { phone = phone, display_name = "Aunt May" }));
+
+            FriendViewModel pending = TestSetup.OnUi(() => Friend.GetUIFriendsList()).Single(friend => friend.key == phone);
+            Assert.Equal("Aunt May", pending.alias);
+            Assert.Equal("(Awaiting Invitation reply)", pending.username);
+
+            List<MessageModel> conversation = null;
+            Message.ConversationLoaded handler = messages => conversation = messages;
+            Message.ConversationLoadedHandler += handler;
+            TestSetup.OnUi(() => Message.LoadConversation(phone));
+            Message.ConversationLoadedHandler -= handler;
+            MessageModel invitation = Assert.Single(conversation);
+            Assert.Equal("I just installed SolnoRen.  Get it so we can text privately.  ", EncryptionHelper.Instance(Account.GetEncryptionSaltSeed()).AesDecrypt(invitation.message));
+            Assert.InRange(invitation.utc_expiration_date, DateTime.UtcNow.AddHours(24).AddMinutes(-1), DateTime.UtcNow.AddHours(24));
+        }
+
+        [Fact]
+        public void MergeKeepsTheTokenEntryWithThePhoneEntrysAlias()
+        {
+            Me.SignUpAndStart();
+            OtherPhone may = OtherPhone.Create("May", true);
+            Friend.SendInvitation(new InviteFriendParamsModel { phone = may.Phone, display_name = "May" });
+            FriendModel phoneEntry = Friend.GetFriendByKey(may.Phone);
+            Friend.UpdateFriend(new FriendModel { id = phoneEntry.id, alias = "Aunt May", friend = phoneEntry.friend });
+            AddFriend(may);
+
+            TestSetup.WaitUntil(() => !Friend.GetAllFriends().ContainsKey(may.Phone));
+            Assert.Equal("Aunt May", Friend.GetAlias(may.MembershipToken));
+        }
+    }
+}
