@@ -66,10 +66,6 @@ namespace SolnoRenServer
         public string Status { get; set; }
         public string BinaryMimetype { get; set; }
         public string BinaryMessage { get; set; }
-        /// <summary>
-        /// The ids of the accounts that deleted the message from their conversation.
-        /// </summary>
-        public List<long> DeletedBy { get; set; }
     }
 
     /// <summary>
@@ -173,8 +169,7 @@ namespace SolnoRenServer
                 DeleteOnRead = deleteOnRead,
                 CreatedOn = now,
                 ExpiresOn = now.AddMinutes(timeToLive),
-                Status = "New",
-                DeletedBy = new List<long>()
+                Status = "New"
             };
             Messages.Add(message);
             return message;
