@@ -80,7 +80,7 @@ namespace SolnoRen.BOL.Messages
                 _viewedPhotos = new Dictionary<long, BinaryAttachmentModel>();
             }
 
-            // The timer is created only once per process, even if Init runs again after Dispose.
+            // Dispose drops the timer, so an Init after it starts a new one.
             StartBackgroundTimers(); 
         }
 
@@ -120,8 +120,9 @@ namespace SolnoRen.BOL.Messages
 
             if (_deleteExpiredPhotosFromStorageTimer != null)
             {
-                // The timer is stopped but kept, so a later Init does not start it again.
+                // The timer is stopped and dropped, so a later Init starts it again.
                 _deleteExpiredPhotosFromStorageTimer.Stop();
+                _deleteExpiredPhotosFromStorageTimer = null;
             }
         }
 

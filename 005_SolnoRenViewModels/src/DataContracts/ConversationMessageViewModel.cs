@@ -130,6 +130,7 @@ namespace SolnoRen.ViewModels.DataContracts
         public ConversationMessageViewModel(MessageModel messageModel)
         {
             id = messageModel.id;
+            internal_id = messageModel.internal_id;
             expire_in = messageModel.expire_in;
             delete_on_read = messageModel.delete_on_read;
             direction = messageModel.direction;
