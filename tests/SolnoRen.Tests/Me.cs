@@ -1,8 +1,12 @@
 using SolnoRen.BOL;
+using SolnoRen.BOL.Friends;
 using SolnoRen.BOL.Messages;
 using SolnoRen.BOL.User;
 using SolnoRen.Models;
+using SolnoRen.Models.Friends;
 using SolnoRen.Models.User;
+using SolnoRen.ViewModels.Messages;
+using SolnoRenServer;
 using WelriTor.Class_Library;
 
 namespace SolnoRen.Tests
@@ -28,6 +32,63 @@ namespace SolnoRen.Tests
         public static WebResponseModel Create(AccountParamsModel accountParams)
         {
             return Account.Create(AppSettings.ApiKey, accountParams, "Phone", AppSettings.DeviceType, "Windows Phone 7.1", "test-device");
+        }
+
+        /// <summary>
+        /// The public token my friends know me by.
+        /// </summary>
+        public static string MembershipToken
+        {
+            get
+            {
+                lock (TestSetup.Store.Lock)
+                {
+                    return TestSetup.Store.FindAccount(Account.GetCurrentAccount().username, null).MembershipToken;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The server's copy of a message.
+        /// </summary>
+        public static ServerMessage ServerMessage(long id)
+        {
+            lock (TestSetup.Store.Lock)
+            {
+                return TestSetup.Store.Messages.Find(message => message.Id == id);
+            }
+        }
+
+        public static FriendModel AddFriend(OtherPhone other)
+        {
+            return (FriendModel)Friend.CreateFriend(new FriendAccountModel { username = other.Username }).ResponseObject;
+        }
+
+        /// <summary>
+        /// The conversation list as the Conversations tab loads it.
+        /// </summary>
+        public static ConversationsViewModel OpenConversations()
+        {
+            return TestSetup.OnUi(() =>
+            {
+                ConversationsViewModel conversations = new ConversationsViewModel();
+                conversations.Init();
+                conversations.LoadConversations();
+                return conversations;
+            });
+        }
+
+        /// <summary>
+        /// A conversation as the Conversation page opens it, before its list loads.
+        /// </summary>
+        public static ConversationViewModel OpenConversation(string key)
+        {
+            return TestSetup.OnUi(() =>
+            {
+                ConversationViewModel conversation = new ConversationViewModel();
+                conversation.Init(key);
+                return conversation;
+            });
         }
 
         /// <summary>

@@ -59,13 +59,13 @@ namespace SolnoRen.Tests
             return "1555" + new Random().Next(1000000, 9999999);
         }
 
-        public static OtherPhone Create(string displayName, bool blnProfilePublic)
+        public static OtherPhone Create(string displayName, bool blnProfilePublic, string phone = null)
         {
             OtherPhone other = new OtherPhone
             {
                 Username = UniqueName("other"),
                 Password = "other-password",
-                Phone = UniquePhone(),
+                Phone = phone ?? UniquePhone(),
                 DisplayName = displayName
             };
             string created = other.Call(HttpMethod.Post, "/api/v2/account", string.Format(
@@ -77,6 +77,20 @@ namespace SolnoRen.Tests
                 other.Call(HttpMethod.Put, "/api/v2/account", "profile_public=1", HttpStatusCode.OK);
             }
             return other;
+        }
+
+        /// <summary>
+        /// Sends a message to the account with that membership token and returns its id.
+        /// </summary>
+        public long SendTo(string recipientToken, string text, string deleteOnRead = "0", string binaryMimetype = null, string binaryMessage = null)
+        {
+            string body = string.Format("recipient_token={0}&message_body={1}&message_ttl=60&message_dor={2}", recipientToken, Uri.EscapeDataString(text), deleteOnRead);
+            if (binaryMimetype != null)
+            {
+                body += string.Format("&binary_mimetype={0}&binary_message={1}", Uri.EscapeDataString(binaryMimetype), Uri.EscapeDataString(binaryMessage));
+            }
+            string sent = Call(HttpMethod.Post, "/api/v2/message", body, HttpStatusCode.Created);
+            return JsonDocument.Parse(sent).RootElement.GetProperty("id").GetInt64();
         }
 
         /// <summary>

@@ -53,6 +53,10 @@ namespace SolnoRen.Tests
         /// </summary>
         public static T OnUi<T>(Func<T> function)
         {
+            if (Application.Current.RootVisual.Dispatcher.CheckAccess())
+            {
+                return function();
+            }
             T result = default(T);
             Exception error = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim())

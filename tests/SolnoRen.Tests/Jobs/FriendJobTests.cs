@@ -18,13 +18,6 @@ namespace SolnoRen.Tests.Jobs
 {
     public class FriendJobTests
     {
-        private static FriendModel AddFriend(OtherPhone other)
-        {
-            WebResponseModel response = Friend.CreateFriend(new FriendAccountModel { username = other.Username });
-            Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-            return (FriendModel)response.ResponseObject;
-        }
-
         /// <summary>
         /// The server's record of the other phone as my friend, or null.
         /// </summary>
@@ -45,7 +38,7 @@ namespace SolnoRen.Tests.Jobs
 
             FriendAccountModel found = Account.ContactCheck(new FriendAccountModel { username = fay.Username, phone = "" });
             Assert.Equal(fay.MembershipToken, found.membership_tokens[0].token);
-            Assert.True(Friend.IsValidFriendModel(AddFriend(fay)));
+            Assert.True(Friend.IsValidFriendModel(Me.AddFriend(fay)));
 
             FriendViewModel listed = TestSetup.OnUi(() => Friend.GetUIFriendsList()).Single(friend => friend.key == fay.MembershipToken);
             Assert.Equal("Fay Friend", listed.alias);
@@ -76,7 +69,7 @@ namespace SolnoRen.Tests.Jobs
         {
             Me.SignUpAndStart();
             OtherPhone fay = OtherPhone.Create("Fay", true);
-            FriendModel stored = AddFriend(fay);
+            FriendModel stored = Me.AddFriend(fay);
 
             WebResponseModel response = Friend.UpdateFriend(new FriendModel { id = stored.id, alias = "Fay + Co", friend = stored.friend });
 
@@ -91,8 +84,8 @@ namespace SolnoRen.Tests.Jobs
             Me.SignUpAndStart();
             OtherPhone fay = OtherPhone.Create("Fay", true);
             OtherPhone gus = OtherPhone.Create("Gus", true);
-            AddFriend(fay);
-            AddFriend(gus);
+            Me.AddFriend(fay);
+            Me.AddFriend(gus);
 
             Assert.Equal(HttpStatusCode.NoContent, Friend.DeleteFriend(fay.MembershipToken).StatusCode);
             Assert.False(Friend.GetAllFriends().ContainsKey(fay.MembershipToken));
@@ -122,6 +115,9 @@ namespace SolnoRen.Tests.Jobs
             MessageModel invitation = Assert.Single(conversation);
             Assert.Equal("I just installed SolnoRen.  Get it so we can text privately.  ", EncryptionHelper.Instance(Account.GetEncryptionSaltSeed()).AesDecrypt(invitation.message));
             Assert.InRange(invitation.utc_expiration_date, DateTime.UtcNow.AddHours(24).AddMinutes(-1), DateTime.UtcNow.AddHours(24));
+
+            OtherPhone joined = OtherPhone.Create("May", false, phone);
+            Assert.Contains("Get it so we can text privately.", joined.Call(HttpMethod.Get, "/api/v2/messages?direction=received&status=all", null, HttpStatusCode.OK));
         }
 
         [Fact]
@@ -132,7 +128,7 @@ namespace SolnoRen.Tests.Jobs
             Friend.SendInvitation(new InviteFriendParamsModel { phone = may.Phone, display_name = "May" });
             FriendModel phoneEntry = Friend.GetFriendByKey(may.Phone);
             Friend.UpdateFriend(new FriendModel { id = phoneEntry.id, alias = "Aunt May", friend = phoneEntry.friend });
-            AddFriend(may);
+            Me.AddFriend(may);
 
             TestSetup.WaitUntil(() => !Friend.GetAllFriends().ContainsKey(may.Phone));
             Assert.Equal("Aunt May", Friend.GetAlias(may.MembershipToken));
