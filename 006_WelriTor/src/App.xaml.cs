@@ -21,6 +21,8 @@ namespace WelriTor
         public App()
         {
             InitializeComponent();
+
+            InitializePhoneApplication();
         }
 
         #region Root Frame Events
@@ -145,6 +147,8 @@ namespace WelriTor
                 return;
 
             RootFrame = new PhoneApplicationFrame();
+            // App.xaml's routes, such as "/User/Login", map to the pages.
+            RootFrame.UriMapper = (UriMapper)Resources["UriMapper"];
             RootFrame.Navigated += CompleteInitializePhoneApplication;
             RootFrame.NavigationFailed += RootFrame_NavigationFailed;
 
