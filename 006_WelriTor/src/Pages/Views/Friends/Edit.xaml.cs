@@ -8,18 +8,12 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using SolnoRen.BOL.Friends;
-using SolnoRen.DAL.Data;
 using WelriTor.Controls;
 using WelriTor.Controls.Navigation;
 using WelriTor.Controls.Utility;
-using SolnoRen.Utility.Extensions;
-using SolnoRen.ViewModels.ConversationHistory;
-using SolnoRen.ViewModels.Friends;
 using SolnoRen.Models.Friends;
-using SolnoRen.BOL.Conversation;
 using SolnoRen.Models;
 using System.Windows.Controls.Primitives;
-using SolnoRen.ViewModels.Logon;
 using System.ComponentModel;
 
 namespace WelriTor.Pages.Views.Friends

@@ -7,7 +7,6 @@ using SolnoRen.Models.User;
 using SolnoRen.BOL;
 using SolnoRen.BOL.User;
 using WelriTor.Class_Library.Notifications;
-using WelriTor.Class_Library.EventHandlers;
 using WelriTor.Class_Library;
 
 namespace WelriTor.Pages.Views.User {
