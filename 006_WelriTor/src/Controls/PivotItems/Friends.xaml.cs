@@ -40,7 +40,7 @@ namespace WelriTor.Controls.PivotItems
 
         public void Unload()
         {
-
+            this.lbFriends.SelectionChanged -= lbFriends_SelectionChanged;
         }
 
         public bool HandleBackKeyPress()

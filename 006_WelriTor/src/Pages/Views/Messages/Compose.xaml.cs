@@ -143,9 +143,11 @@ namespace WelriTor.Pages.Views.Messages
                 _popup                  = null;
             }
 
+            txtTo.LostFocus             -= new RoutedEventHandler(txtTo_LostFocus);
             txtTo.MouseLeftButtonDown   -= new MouseButtonEventHandler(txtTo_MouseLeftButtonDown);
             txtTo.TextChanged           -= new TextChangedEventHandler(txtTo_TextChanged);
             txtMessage.MouseLeftButtonDown -= new MouseButtonEventHandler(txtMessage_MouseLeftButtonDown);
+            txtMessage.TextChanged      -= new TextChangedEventHandler(txtMessage_TextChanged);
             BackKeyPress                -= new EventHandler<System.ComponentModel.CancelEventArgs>(Compose_BackKeyPress);
 
             _composeViewModel.ProcessPhotoCompletedHandler -= new ComposeViewModel.ProcessPhotoCompleted(_composeViewModel_ProcessPhotoCompletedHandler);
@@ -598,6 +600,8 @@ namespace WelriTor.Pages.Views.Messages
             {
                 MessageModel newMessageModel = new MessageModel();
                 newMessageModel.recipient   = newFriendModel.friend;
+                // Message.SendMessageCompleted finds the sent message by this id.
+                newMessageModel.internal_id = Guid.NewGuid().ToString();
 
                 if (string.IsNullOrEmpty(_sendPhotoBinaryMimetype))
                     newMessageModel.message = txtMessage.Text;

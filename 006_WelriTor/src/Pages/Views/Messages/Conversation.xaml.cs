@@ -20,14 +20,11 @@ using SolnoRen.Models;
 using SolnoRen.Models.Messages;
 using SolnoRen.Models.User;
 using SolnoRen.ViewModels.DataContracts;
-using SolnoRen.ViewModels.ViewContracts;
 using SolnoRen.ViewModels.Messages;
 using WelriTor.Class_Library.Utility;
 using Microsoft.Phone.Shell;
-using SolnoRen.BOL.CrashReporting;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
-using SolnoRen.BOL.Utility;
 
 namespace WelriTor.Pages.Views.Messages
 {
@@ -817,6 +814,7 @@ namespace WelriTor.Pages.Views.Messages
                     transform.Angle = 90;
                     transform.CenterX = imgDisplayPhoto.ActualWidth / 2;
                     transform.CenterY = fHeight / 2;
+                    imgDisplayPhoto.RenderTransform = transform;
                 }
 
                 _selectedAttachmentExpirationTimer = new DispatcherTimer();

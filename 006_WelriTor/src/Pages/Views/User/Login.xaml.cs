@@ -189,9 +189,9 @@ namespace WelriTor.Pages.Views.User
                             //Device token created, save initial notification settings
                             NotificationManager.SaveNotificationSettings(true);
 
-                            // A string that is null or empty can never equal "0", so this branch
-                            // is never taken and the code always goes to main.
-                            if (String.IsNullOrEmpty(m.profile_public) && m.profile_public == "0")
+                            // A profile not yet chosen or not public goes to the privacy choice
+                            // first.
+                            if (String.IsNullOrEmpty(m.profile_public) || m.profile_public == "0")
                             {
                                 NavigationService.Navigate(new Uri("/User/Privacy", UriKind.Relative));
                             }
