@@ -91,18 +91,23 @@ namespace SolnoRen.Tests.Jobs
             Me.SignUpAndStart();
             OtherPhone olive = OtherPhone.Create("Olive", true);
             Me.AddFriend(olive);
-            ConversationViewModel first = Me.OpenConversation(olive.MembershipToken);
+            string key = olive.MembershipToken;
+            ConversationViewModel first = Me.OpenConversation(key);
             ConversationViewModel reopened = null;
 
-            TestSetup.OnUi(() =>
+            // The server holds the send until the conversation has been reopened.
+            lock (TestSetup.Store.Lock)
             {
-                first.MessageToSend = new ConversationMessageViewModel { message = "still pending" };
-                first.SendMessage();
-                first.Dispose();
-                reopened = new ConversationViewModel();
-                reopened.Init(olive.MembershipToken);
-                reopened.LoadMessages();
-            });
+                TestSetup.OnUi(() =>
+                {
+                    first.MessageToSend = new ConversationMessageViewModel { message = "still pending" };
+                    first.SendMessage();
+                    first.Dispose();
+                    reopened = new ConversationViewModel();
+                    reopened.Init(key);
+                    reopened.LoadMessages();
+                });
+            }
 
             TestSetup.WaitUntil(() => reopened.Messages.Count == 1 && reopened.Messages[0].status == "New" && reopened.Messages[0].id > 0);
             TestSetup.OnUi(() => reopened.Dispose());
