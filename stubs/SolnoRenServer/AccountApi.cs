@@ -70,13 +70,8 @@ namespace SolnoRenServer
             app.MapPut("/api/v2/account", async (HttpRequest request) =>
             {
                 Form form = await Form.ReadAsync(request);
-                lock (store.Lock)
+                return Api.AsCaller(request, store, account =>
                 {
-                    ServerAccount account = Api.Authenticate(request, store);
-                    if (account == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     int ttlSetting;
                     if (int.TryParse(form["setting_ttl"], out ttlSetting))
                     {
@@ -90,7 +85,7 @@ namespace SolnoRenServer
                     account.ProfilePublic = form["profile_public"] ?? account.ProfilePublic;
                     account.Password = form["password"] ?? account.Password;
                     return Results.Json(Api.AccountJson(account));
-                }
+                });
             });
 
             app.MapPut("/api/v2/account/password", async (HttpRequest request) =>
@@ -112,33 +107,25 @@ namespace SolnoRenServer
 
             app.MapGet("/api/v2/contact", (HttpRequest request, string address) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    if (Api.Authenticate(request, store) == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     ServerAccount contact = store.FindAccount(address, null) ?? store.FindAccount(null, address);
                     if (contact == null || contact.ProfilePublic != "1")
                     {
                         return Results.Json(new object[0]);
                     }
                     return Results.Json(new[] { Api.FriendAccountJson(contact) });
-                }
+                });
             });
 
             app.MapPost("/api/v2/product/log", async (HttpRequest request) =>
             {
                 Form form = await Form.ReadAsync(request);
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    if (Api.Authenticate(request, store) == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     store.ClientLogs.Add(form["username"] + ": " + form["log"]);
                     return Results.StatusCode(201);
-                }
+                });
             });
         }
     }

@@ -76,9 +76,8 @@ namespace SolnoRenServer
     {
         /// <summary>
         /// The account whose login token is Base64-encoded in "Authorization: OAuth ...", or null.
-        /// Call under the store's lock.
         /// </summary>
-        public static ServerAccount Authenticate(HttpRequest request, ServerStore store)
+        private static ServerAccount Authenticate(HttpRequest request, ServerStore store)
         {
             string header = request.Headers.Authorization;
             if (string.IsNullOrEmpty(header) || !header.StartsWith("OAuth "))
@@ -93,6 +92,19 @@ namespace SolnoRenServer
             catch (FormatException)
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Answers for the authenticated caller under the store's lock, or 401 when the request
+        /// names no account.
+        /// </summary>
+        public static IResult AsCaller(HttpRequest request, ServerStore store, Func<ServerAccount, IResult> answer)
+        {
+            lock (store.Lock)
+            {
+                ServerAccount caller = Authenticate(request, store);
+                return caller == null ? Results.StatusCode(401) : answer(caller);
             }
         }
 

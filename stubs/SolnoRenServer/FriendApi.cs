@@ -15,33 +15,23 @@ namespace SolnoRenServer
 
             app.MapGet("/api/v2/friends", (HttpRequest request) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     List<object> friends = new List<object>();
                     foreach (ServerFriend friend in store.Friends.FindAll(friend => friend.OwnerId == caller.Id))
                     {
                         friends.Add(Api.FriendJson(friend));
                     }
                     return Results.Json(friends);
-                }
+                });
             });
 
             // Adds a friend by username or phone, or with friend_token sets a friend's alias.
             app.MapPut("/api/v2/friend", async (HttpRequest request) =>
             {
                 Form form = await Form.ReadAsync(request);
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     if (form["friend_token"] != null)
                     {
                         return SetAlias(store, caller, form);
@@ -65,37 +55,27 @@ namespace SolnoRenServer
                         store.Friends.Add(friend);
                     }
                     return Results.Json(Api.FriendJson(friend), statusCode: 201);
-                }
+                });
             });
 
             app.MapDelete("/api/v2/friend", (HttpRequest request, long friend_id) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     if (store.Friends.RemoveAll(friend => friend.OwnerId == caller.Id && friend.Id == friend_id) == 0)
                     {
                         return Results.StatusCode(404);
                     }
                     return Results.StatusCode(204);
-                }
+                });
             });
 
             // recipient is "phone,display name"; the invitation is a pending friend and a message.
             app.MapPost("/api/v2/invite", async (HttpRequest request) =>
             {
                 Form form = await Form.ReadAsync(request);
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     string[] recipient = (form["recipient"] ?? "").Split(',', 2);
                     string phone = recipient[0];
                     string displayName = recipient.Length > 1 ? recipient[1] : "";
@@ -131,7 +111,7 @@ namespace SolnoRenServer
                             }
                         }
                     }, statusCode: 201);
-                }
+                });
             });
         }
 

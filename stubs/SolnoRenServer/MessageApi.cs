@@ -17,13 +17,8 @@ namespace SolnoRenServer
             app.MapPost("/api/v2/message", async (HttpRequest request) =>
             {
                 Form form = await Form.ReadAsync(request);
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     ServerAccount recipient = null;
                     if (!string.IsNullOrEmpty(form["recipient_token"]))
                     {
@@ -43,37 +38,27 @@ namespace SolnoRenServer
                     message.BinaryMimetype = form["binary_mimetype"];
                     message.BinaryMessage = form["binary_message"];
                     return Results.Json(Api.MessageJson(store, message), statusCode: 201);
-                }
+                });
             });
 
-            app.MapGet("/api/v2/message", (HttpRequest request, long message_id) =>
+            app.MapGet("/api/v2/message", (HttpRequest request, string message_id) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     ServerMessage message = FindOwnMessage(store, caller, message_id);
                     if (message == null)
                     {
                         return Results.StatusCode(404);
                     }
                     return Results.Json(Api.MessageJson(store, message));
-                }
+                });
             });
 
             // direction is received and/or sent; status=new keeps only messages still New.
             app.MapGet("/api/v2/messages", (HttpRequest request) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     Dictionary<string, List<object>> lists = new Dictionary<string, List<object>>();
                     foreach (string direction in request.Query["direction"])
                     {
@@ -90,27 +75,20 @@ namespace SolnoRenServer
                         lists[direction] = list;
                     }
                     return Results.Json(lists);
-                }
+                });
             });
 
             // Receipts: status=Delivered or Read, message_id repeated; answers 204 or 404 per id.
             app.MapPut("/api/v2/messages", async (HttpRequest request) =>
             {
                 Form form = await Form.ReadAsync(request);
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     string status = form["status"];
                     Dictionary<string, int> results = new Dictionary<string, int>();
                     foreach (string id in form.All("message_id"))
                     {
-                        long messageId;
-                        long.TryParse(id, out messageId);
-                        ServerMessage message = FindOwnMessage(store, caller, messageId);
+                        ServerMessage message = FindOwnMessage(store, caller, id);
                         if (message == null || store.RecipientOf(message) != caller || message.Status == "New-Expired" || message.Status == "Expired"
                             || (status != "Delivered" && status != "Read"))
                         {
@@ -133,25 +111,18 @@ namespace SolnoRenServer
                         results[id] = 204;
                     }
                     return Results.Json(results);
-                }
+                });
             });
 
             // The status of each sent message: Delivered or Read, else 304 (New), 410 (expired) or 404.
             app.MapGet("/api/v2/messages/status", (HttpRequest request) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     Dictionary<string, object> statuses = new Dictionary<string, object>();
                     foreach (string id in request.Query["message_id"])
                     {
-                        long messageId;
-                        long.TryParse(id, out messageId);
-                        ServerMessage message = FindOwnMessage(store, caller, messageId);
+                        ServerMessage message = FindOwnMessage(store, caller, id);
                         if (message == null)
                         {
                             statuses[id] = 404;
@@ -166,42 +137,30 @@ namespace SolnoRenServer
                         }
                     }
                     return Results.Json(statuses);
-                }
+                });
             });
 
             // Erases the caller's messages from the server.
             app.MapDelete("/api/v2/messages", (HttpRequest request) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     foreach (string id in request.Query["message_id"])
                     {
-                        long messageId;
-                        long.TryParse(id, out messageId);
-                        ServerMessage message = FindOwnMessage(store, caller, messageId);
+                        ServerMessage message = FindOwnMessage(store, caller, id);
                         if (message != null)
                         {
                             store.Messages.Remove(message);
                         }
                     }
                     return Results.StatusCode(204);
-                }
+                });
             });
 
-            app.MapGet("/api/v2/attachment", (HttpRequest request, long message_id) =>
+            app.MapGet("/api/v2/attachment", (HttpRequest request, string message_id) =>
             {
-                lock (store.Lock)
+                return Api.AsCaller(request, store, caller =>
                 {
-                    ServerAccount caller = Api.Authenticate(request, store);
-                    if (caller == null)
-                    {
-                        return Results.StatusCode(401);
-                    }
                     ServerMessage message = FindOwnMessage(store, caller, message_id);
                     if (message == null)
                     {
@@ -217,7 +176,7 @@ namespace SolnoRenServer
                         binary_mimetype = message.BinaryMimetype,
                         binary_message = message.BinaryMessage
                     });
-                }
+                });
             });
         }
 
@@ -225,9 +184,9 @@ namespace SolnoRenServer
         /// The message with that id when the caller sent or received it, after the expiry rule;
         /// else null.
         /// </summary>
-        private static ServerMessage FindOwnMessage(ServerStore store, ServerAccount caller, long messageId)
+        private static ServerMessage FindOwnMessage(ServerStore store, ServerAccount caller, string messageId)
         {
-            ServerMessage message = store.Messages.Find(existing => existing.Id == messageId);
+            ServerMessage message = store.Messages.Find(existing => existing.Id.ToString() == messageId);
             if (message == null || (message.Sender != caller && store.RecipientOf(message) != caller))
             {
                 return null;
