@@ -29,7 +29,7 @@ namespace Quickstart
         {
             if (args.Length < 3 || args.Length > 5)
             {
-                Console.Error.WriteLine("usage: Quickstart <username> <password> <friend username or phone> [<text>] [<api url>]");
+                Console.Error.WriteLine("usage: Quickstart <username> <password> <friend username or phone> [<text> [<api url>]]");
                 return 2;
             }
             string username = args[0];
