@@ -28,7 +28,7 @@ namespace System.Windows
 
     public class FrameworkElement : UIElement
     {
-        private ResourceDictionary _resources = new ResourceDictionary();
+        private readonly ResourceDictionary _resources = new ResourceDictionary();
 
         /// <summary>
         /// The resources defined on this element.
@@ -36,7 +36,6 @@ namespace System.Windows
         public ResourceDictionary Resources
         {
             get { return _resources; }
-            set { _resources = value; }
         }
 
         /// <summary>
@@ -121,7 +120,7 @@ namespace System.Windows
         /// <summary>
         /// The application-wide resources (App.xaml's).
         /// </summary>
-        public ResourceDictionary Resources { get; set; }
+        public ResourceDictionary Resources { get; private set; }
 
         /// <summary>
         /// The root of the visual tree (the phone's frame).
