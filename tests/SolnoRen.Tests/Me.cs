@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using SolnoRen.BOL;
 using SolnoRen.BOL.Friends;
 using SolnoRen.BOL.Messages;
 using SolnoRen.BOL.User;
 using SolnoRen.Models;
 using SolnoRen.Models.Friends;
+using SolnoRen.Models.Messages;
 using SolnoRen.Models.User;
 using SolnoRen.ViewModels.Messages;
 using SolnoRenServer;
@@ -57,6 +59,19 @@ namespace SolnoRen.Tests
             {
                 return TestSetup.Store.Messages.Find(message => message.Id == id);
             }
+        }
+
+        /// <summary>
+        /// The messages of a conversation as Message holds them.
+        /// </summary>
+        public static List<MessageModel> StoredConversation(string key)
+        {
+            List<MessageModel> conversation = null;
+            Message.ConversationLoaded handler = messages => conversation = messages;
+            Message.ConversationLoadedHandler += handler;
+            TestSetup.OnUi(() => Message.LoadConversation(key));
+            Message.ConversationLoadedHandler -= handler;
+            return conversation;
         }
 
         public static FriendModel AddFriend(OtherPhone other)

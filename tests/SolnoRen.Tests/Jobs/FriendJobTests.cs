@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using SolnoRen.BOL.Friends;
-using SolnoRen.BOL.Messages;
 using SolnoRen.BOL.User;
 using SolnoRen.Models;
 using SolnoRen.Models.Friends;
@@ -107,12 +105,7 @@ namespace SolnoRen.Tests.Jobs
             Assert.Equal("Aunt May", pending.alias);
             Assert.Equal("(Awaiting Invitation reply)", pending.username);
 
-            List<MessageModel> conversation = null;
-            Message.ConversationLoaded handler = messages => conversation = messages;
-            Message.ConversationLoadedHandler += handler;
-            TestSetup.OnUi(() => Message.LoadConversation(phone));
-            Message.ConversationLoadedHandler -= handler;
-            MessageModel invitation = Assert.Single(conversation);
+            MessageModel invitation = Assert.Single(Me.StoredConversation(phone));
             Assert.Equal("I just installed SolnoRen.  Get it so we can text privately.  ", EncryptionHelper.Instance(Account.GetEncryptionSaltSeed()).AesDecrypt(invitation.message));
             Assert.InRange(invitation.utc_expiration_date, DateTime.UtcNow.AddHours(24).AddMinutes(-1), DateTime.UtcNow.AddHours(24));
 

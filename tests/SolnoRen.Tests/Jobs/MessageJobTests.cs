@@ -20,19 +20,6 @@ namespace SolnoRen.Tests.Jobs
     public class MessageJobTests
     {
         /// <summary>
-        /// The messages of a conversation as Message holds them.
-        /// </summary>
-        private static List<MessageModel> StoredConversation(string key)
-        {
-            List<MessageModel> conversation = null;
-            Message.ConversationLoaded handler = messages => conversation = messages;
-            Message.ConversationLoadedHandler += handler;
-            TestSetup.OnUi(() => Message.LoadConversation(key));
-            Message.ConversationLoadedHandler -= handler;
-            return conversation;
-        }
-
-        /// <summary>
         /// The message as the storage file holds it, or null before it is saved.
         /// </summary>
         private static MessageModel SavedCopy(string key, long id)
@@ -176,10 +163,10 @@ namespace SolnoRen.Tests.Jobs
             long id = olive.SendTo(Me.MembershipToken, "soon gone");
             TestSetup.WaitUntil(() => conversations.Conversations.Any(summary => summary.message_id == id));
 
-            StoredConversation(olive.MembershipToken).Single(message => message.id == id).utc_expiration_date = DateTime.UtcNow.AddSeconds(-10);
+            Me.StoredConversation(olive.MembershipToken).Single(message => message.id == id).utc_expiration_date = DateTime.UtcNow.AddSeconds(-10);
 
             TestSetup.WaitUntil(() => Message.GetMessageStatus(olive.MembershipToken, id) == "Expired");
-            Assert.Equal("", StoredConversation(olive.MembershipToken).Single(message => message.id == id).message);
+            Assert.Equal("", Me.StoredConversation(olive.MembershipToken).Single(message => message.id == id).message);
             TestSetup.WaitUntil(() => conversations.Conversations.Single(summary => summary.message_id == id).message_body == "Expired Message");
             TestSetup.WaitUntil(() => SavedCopy(olive.MembershipToken, id).status == "Expired");
 
@@ -188,7 +175,7 @@ namespace SolnoRen.Tests.Jobs
                 new Message().Dispose();
                 new Message().Init();
             });
-            Assert.DoesNotContain(StoredConversation(olive.MembershipToken), message => message.id == id);
+            Assert.DoesNotContain(Me.StoredConversation(olive.MembershipToken), message => message.id == id);
             TestSetup.OnUi(() => conversations.Dispose());
         }
 
@@ -232,8 +219,8 @@ namespace SolnoRen.Tests.Jobs
                 delete_on_read = "1"
             }));
 
-            TestSetup.WaitUntil(() => StoredConversation(pete.MembershipToken).Any(message => message.id > 0 && message.status == "New"));
-            Assert.Equal("first words", Me.ServerMessage(StoredConversation(pete.MembershipToken)[0].id).Body);
+            TestSetup.WaitUntil(() => Me.StoredConversation(pete.MembershipToken).Any(message => message.id > 0 && message.status == "New"));
+            Assert.Equal("first words", Me.ServerMessage(Me.StoredConversation(pete.MembershipToken)[0].id).Body);
         }
 
         [Fact]
@@ -245,7 +232,7 @@ namespace SolnoRen.Tests.Jobs
             long id = stranger.SendTo(Me.MembershipToken, "hello, you don't know me");
 
             TestSetup.WaitUntil(() => Friend.GetAllFriends().ContainsKey(stranger.MembershipToken), 45);
-            Assert.Contains(StoredConversation(stranger.MembershipToken), message => message.id == id);
+            Assert.Contains(Me.StoredConversation(stranger.MembershipToken), message => message.id == id);
         }
 
         [Fact]
