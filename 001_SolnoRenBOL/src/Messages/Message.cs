@@ -1818,8 +1818,8 @@ namespace SolnoRen.BOL.Messages
                             string friendKey = converstions[nonFriendKey];
                             List<MessageModel> friendMessages = _allMessages[friendKey];
 
-                            // Add all messages to the friend conversation.
-
+                            // Add the messages whose id the friend conversation does not already hold.
+                            nonFriendMessages = nonFriendMessages.Where(message => !friendMessages.Any(friendMessage => friendMessage.id == message.id)).ToList();
                             friendMessages.AddRange(nonFriendMessages);
 
                             // Remove the non-friend conversation.

@@ -117,14 +117,20 @@ namespace SolnoRen.Tests.Jobs
         public void MergeKeepsTheTokenEntryWithThePhoneEntrysAlias()
         {
             Me.SignUpAndStart();
-            OtherPhone may = OtherPhone.Create("May", true);
-            Friend.SendInvitation(new InviteFriendParamsModel { phone = may.Phone, display_name = "May" });
-            FriendModel phoneEntry = Friend.GetFriendByKey(may.Phone);
+            string phone = OtherPhone.UniquePhone();
+            Friend.SendInvitation(new InviteFriendParamsModel { phone = phone, display_name = "May" });
+            FriendModel phoneEntry = Friend.GetFriendByKey(phone);
             Friend.UpdateFriend(new FriendModel { id = phoneEntry.id, alias = "Aunt May", friend = phoneEntry.friend });
+            OtherPhone may = OtherPhone.Create("May", true, phone);
             Me.AddFriend(may);
 
-            TestSetup.WaitUntil(() => !Friend.GetAllFriends().ContainsKey(may.Phone));
+            TestSetup.WaitUntil(() => !Friend.GetAllFriends().ContainsKey(phone));
             Assert.Equal("Aunt May", Friend.GetAlias(may.MembershipToken));
+
+            // The sync files the sent invitation under the token too, before the next friend sync
+            // merges the phone number's conversation into it.
+            TestSetup.WaitUntil(() => Me.StoredConversation(phone).Count == 0, 60);
+            Assert.Single(Me.StoredConversation(may.MembershipToken));
         }
     }
 }
