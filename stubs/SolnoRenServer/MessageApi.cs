@@ -1,6 +1,8 @@
 // Stand-in for the SolnoRen web API: the message rows of shared/api.md, with its rules: a message
 // expires time_to_live minutes after it is sent, and a Read receipt on a delete-on-read message
-// brings its expiry to at most 60 seconds away.
+// brings its expiry to at most 60 seconds away. When a message arrives for an account whose
+// notification type is WP7 and whose notification token is a registered push channel, it sets that
+// channel's tile count to the account's unread count, as the real service pushes a tile to the phone.
 using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Builder;
@@ -37,6 +39,7 @@ namespace SolnoRenServer
                     ServerMessage message = store.AddMessage(caller, recipient, form["recipient_id"], null, form["message_body"] ?? "", timeToLive, form["message_dor"]);
                     message.BinaryMimetype = form["binary_mimetype"];
                     message.BinaryMessage = form["binary_message"];
+                    SetTileCount(store, store.RecipientOf(message));
                     return Results.Json(Api.MessageJson(store, message), statusCode: 201);
                 });
             });
@@ -178,6 +181,28 @@ namespace SolnoRenServer
                     });
                 });
             });
+        }
+
+        /// <summary>
+        /// Sets the recipient's channel to the count of received messages not yet Read and not
+        /// expired.
+        /// </summary>
+        private static void SetTileCount(ServerStore store, ServerAccount recipient)
+        {
+            if (recipient == null || recipient.NotificationType != "WP7" || !store.Devices.ContainsKey(recipient.NotificationToken ?? ""))
+            {
+                return;
+            }
+            int unread = 0;
+            foreach (ServerMessage message in store.Messages)
+            {
+                store.ExpireIfDue(message);
+                if (store.RecipientOf(message) == recipient && (message.Status == "New" || message.Status == "Delivered"))
+                {
+                    unread++;
+                }
+            }
+            store.TileCounts[recipient.NotificationToken] = unread;
         }
 
         /// <summary>

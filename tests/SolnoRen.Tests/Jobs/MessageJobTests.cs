@@ -255,12 +255,12 @@ namespace SolnoRen.Tests.Jobs
             long oliveId = olive.SendTo(Me.MembershipToken, "read me");
             long peteId = pete.SendTo(Me.MembershipToken, "leave me unread");
             TestSetup.WaitUntil(() => Me.ServerMessage(oliveId).Status == "Delivered" && Me.ServerMessage(peteId).Status == "Delivered");
+            Assert.Equal(2, TestSetup.Store.TileCounts[channelUri]);
 
             ConversationViewModel conversation = Me.OpenConversation(olive.MembershipToken);
             TestSetup.OnUi(() => conversation.LoadMessages());
 
-            TestSetup.WaitUntil(() => TestSetup.Store.TileCounts.ContainsKey(channelUri));
-            Assert.Equal(1, TestSetup.Store.TileCounts[channelUri]);
+            TestSetup.WaitUntil(() => TestSetup.Store.TileCounts[channelUri] == 1);
             TestSetup.OnUi(() =>
             {
                 conversation.Dispose();
