@@ -18,8 +18,7 @@ namespace SolnoRen.Utility
         private string _postData = string.Empty;
         private string _jsonResponseString = string.Empty;
         /// <summary>
-        /// The same model is returned by every call on this instance and is never reset. Fields set
-        /// by an earlier request stay until a later one overwrites them.
+        /// Each call starts a new model, so no field of an earlier request reaches a later one.
         /// </summary>
         private WebResponseModel _responseModel = new WebResponseModel();
 
@@ -29,6 +28,7 @@ namespace SolnoRen.Utility
             // A new wait handle is made for each call, so the callback must signal the handle of
             // the call that started it.
             _resetEvent = new ManualResetEvent(false);
+            _responseModel = new WebResponseModel();
             WebRequest request = WebRequest.Create(url);
             request.Method = "GET";
 
@@ -48,6 +48,7 @@ namespace SolnoRen.Utility
             // Blocks the calling thread until the callback signals. If this runs on the thread the
             // callback needs, it never returns.
             _resetEvent.WaitOne(); //releases wait handle in the finally block when we actually get some kind of response from the server
+            _resetEvent.Dispose();
 
             return _responseModel;
         }
@@ -79,19 +80,26 @@ namespace SolnoRen.Utility
             catch (WebException webEx)
             {
                 // Error statuses such as 404 arrive as a WebException. The status code is taken
-                // from its response when there is one; with no response, only the exception
-                // message is recorded.
+                // from its response when there is one, which is then closed to free its
+                // connection; with no response, only the exception message is recorded.
                 var response = webEx.Response as HttpWebResponse;
                 if (response != null)
                 {
                     _responseModel.StatusCode = response.StatusCode;
+                    response.Close();
                 }
                 _responseModel.ExceptionMessage = ExceptionHelper.GetExceptionString(webEx.GetBaseException());
+            }
+            catch (IOException ioEx)
+            {
+                // The connection dropped while the body was read.
+                _responseModel.ExceptionMessage = ExceptionHelper.GetExceptionString(ioEx.GetBaseException());
             }
             finally
             {
                 // Set in finally so the waiting caller is released even on failure. Exceptions
-                // other than WebException still reach this line before they propagate.
+                // other than WebException and IOException still reach this line before they
+                // propagate.
                 _resetEvent.Set();
             }
         }
@@ -117,6 +125,7 @@ namespace SolnoRen.Utility
         public WebResponseModel UploadStringSync(string url, string requestData, Dictionary<string, string> headers, string requestMethod, string contentType)
         {
             _resetEvent = new ManualResetEvent(false);
+            _responseModel = new WebResponseModel();
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = requestMethod;
             // An empty content type leaves the request's default unchanged.
@@ -141,31 +150,40 @@ namespace SolnoRen.Utility
             request.BeginGetRequestStream(new AsyncCallback(UploadStringSyncRequestCallback), request);
 
             _resetEvent.WaitOne(); //releases wait handle in the finally block when we actually get some kind of response from the server
+            _resetEvent.Dispose();
 
             return _responseModel;
         }
 
         /// <summary>
-        /// Writes the body as UTF-8 and then asks for the response. An exception here happens
-        /// before any finally can signal the handle, so the caller's WaitOne is never released.
+        /// Writes the body as UTF-8 and then asks for the response. When this fails, no response
+        /// callback will run, so the caller's WaitOne is released here.
         /// </summary>
         private void UploadStringSyncRequestCallback(IAsyncResult asynchronousResult)
         {
             HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
 
-            // End the stream request operation
-            using (Stream postStream = webRequest.EndGetRequestStream(asynchronousResult))
+            try
             {
-                // Create the post data
-                byte[] byteArray = Encoding.UTF8.GetBytes(_postData);
+                // End the stream request operation
+                using (Stream postStream = webRequest.EndGetRequestStream(asynchronousResult))
+                {
+                    // Create the post data
+                    byte[] byteArray = Encoding.UTF8.GetBytes(_postData);
 
-                // Add the post data to the web request
-                postStream.Write(byteArray, 0, byteArray.Length);
+                    // Add the post data to the web request
+                    postStream.Write(byteArray, 0, byteArray.Length);
+                }
+
+                // The response can be requested only after the request stream is closed, which the
+                // using block above does.
+                webRequest.BeginGetResponse(new AsyncCallback(UploadStringSyncCallback), webRequest);
             }
-
-            // The response can be requested only after the request stream is closed, which the
-            // using block above does.
-            webRequest.BeginGetResponse(new AsyncCallback(UploadStringSyncCallback), webRequest);
+            catch (Exception ex)
+            {
+                _responseModel.ExceptionMessage = ExceptionHelper.GetExceptionString(ex.GetBaseException());
+                _resetEvent.Set();
+            }
         }
 
         private void UploadStringSyncCallback(IAsyncResult asynchronousResult)
@@ -194,8 +212,14 @@ namespace SolnoRen.Utility
                 if (response != null)
                 {
                     _responseModel.StatusCode = response.StatusCode;
+                    response.Close();
                 }
                 _responseModel.ExceptionMessage = ExceptionHelper.GetExceptionString(webEx.GetBaseException());
+            }
+            catch (IOException ioEx)
+            {
+                // The connection dropped while the body was read.
+                _responseModel.ExceptionMessage = ExceptionHelper.GetExceptionString(ioEx.GetBaseException());
             }
             finally
             {
