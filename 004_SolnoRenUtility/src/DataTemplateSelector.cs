@@ -5,15 +5,17 @@ namespace SolnoRen.Utility
 {
     /// <summary>
     /// Chooses its template from its content. The content must implement IDataTemplateSelector;
-    /// other content throws an InvalidCastException, and null content throws a
-    /// NullReferenceException.
+    /// other content throws an InvalidCastException, and null content keeps the template.
     /// </summary>
     public class DataTemplateSelector : ContentControl
     {
         protected override void OnContentChanged(object oldContent, object newContent)
         {
             base.OnContentChanged(oldContent, newContent);
-            ContentTemplate = this.FindResource<DataTemplate>(((IDataTemplateSelector)newContent).GetDataTemplateKey());
+            if (newContent != null)
+            {
+                ContentTemplate = this.FindResource<DataTemplate>(((IDataTemplateSelector)newContent).GetDataTemplateKey());
+            }
         }
     }
 }

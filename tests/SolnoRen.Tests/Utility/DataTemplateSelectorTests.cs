@@ -23,6 +23,9 @@ namespace SolnoRen.Tests.Utility
             selector.Content = new ConversationMessageViewModel { direction = "Sent" };
             Assert.Same(nearTemplate, selector.ContentTemplate);
 
+            selector.Content = null;
+            Assert.Same(nearTemplate, selector.ContentTemplate);
+
             selector.Content = new ConversationMessageViewModel { direction = "Received", binary_mimetype = "image/jpeg" };
             Assert.Same(appTemplate, selector.ContentTemplate);
 
