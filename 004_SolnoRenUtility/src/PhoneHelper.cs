@@ -32,7 +32,7 @@ namespace SolnoRen.Utility
             
             // if we have the  phone number prefixes for the current culture, strip it off
             CultureInfo currentCultureInfo = CultureInfo.CurrentCulture;
-            if (currentCultureInfo != null && !string.IsNullOrEmpty(currentCultureInfo.Name) && currentCultureInfo.Name.Length >= 2)
+            if (returnString.Length > 0 && currentCultureInfo != null && !string.IsNullOrEmpty(currentCultureInfo.Name) && currentCultureInfo.Name.Length >= 2)
             {
                 // The country is taken from the last two letters of the culture name, so "en-US"
                 // gives "US".
