@@ -70,13 +70,13 @@ namespace SolnoRen.BOL.User
                 paramsModel.country_code = GetCurrentCountryCode();
             }
 
-            // Values go into the form body unescaped, unlike display_name in UpdateSettings;
+            // The user's own values are escaped, as display_name is in UpdateSettings;
             // device_type comes from AppSettings, not the parameter passed in.
             var requestString = string.Format("key={0}&username={1}&display_name={2}&password={3}&country_code={4}&phone={5}&device_category={6}&device_type={7}&device_os={8}&device_id={9}",
                                               key,
-                                              paramsModel.username,
-                                              paramsModel.display_name,
-                                              paramsModel.password,
+                                              Uri.EscapeDataString(paramsModel.username),
+                                              Uri.EscapeDataString(paramsModel.display_name),
+                                              Uri.EscapeDataString(paramsModel.password),
                                               paramsModel.country_code,
                                               PhoneHelper.GetCleanPhoneNumberString(paramsModel.phone),
                                               device_category,
@@ -123,11 +123,11 @@ namespace SolnoRen.BOL.User
         /// </summary>
         public static WebResponseModel Login(string key, string username, string password, string phone)
         {
-            var parameterString = string.Format("key={0}&password={1}&country_code={2}", key, password, GetCurrentCountryCode());
+            var parameterString = string.Format("key={0}&password={1}&country_code={2}", key, Uri.EscapeDataString(password), GetCurrentCountryCode());
 
             if (!string.IsNullOrEmpty(username))
             {
-                parameterString += string.Format("&username={0}", username);
+                parameterString += string.Format("&username={0}", Uri.EscapeDataString(username));
             }
             else
             {
@@ -334,15 +334,15 @@ namespace SolnoRen.BOL.User
         /// </summary>
         public static WebResponseModel UpdateSettings(AccountSettingsViewModel inputSettingsViewModel)
         {
-            // Only display_name is URL-escaped; Uri.EscapeDataString throws on null, which the
-            // settings snapshot avoids.
+            // display_name and notification_token are URL-escaped; Uri.EscapeDataString throws
+            // on null, which the settings snapshot and InitCurrentAccount avoid.
             var requestString = string.Format("setting_ttl={0}&setting_dor={1}&setting_dh={2}&display_name={3}&notification_type={4}&notification_token={5}&profile_public={6}",
                                                 inputSettingsViewModel.ttl_setting.ToString(),
                                                 inputSettingsViewModel.deleteonread_setting, 
                                                 inputSettingsViewModel.deletehistory_settings, 
                                                 Uri.EscapeDataString(inputSettingsViewModel.display_name),
                                                 inputSettingsViewModel.notification_type, 
-                                                inputSettingsViewModel.notification_token,
+                                                Uri.EscapeDataString(inputSettingsViewModel.notification_token),
                                                 inputSettingsViewModel.profile_public);
 
             var postUrl = string.Format("{0}/api/v2/account", AppSettings.ApiUrl);
@@ -372,7 +372,7 @@ namespace SolnoRen.BOL.User
         /// </summary>
         public static WebResponseModel UpdatePassword(string newPassword)
         {
-            var requestString = string.Format("password={0}", newPassword);
+            var requestString = string.Format("password={0}", Uri.EscapeDataString(newPassword));
 
             var postUrl = string.Format("{0}/api/v2/account", AppSettings.ApiUrl);
 
@@ -422,8 +422,7 @@ namespace SolnoRen.BOL.User
 
             if (!string.IsNullOrEmpty(strContact))
             {
-                // The address goes into the query string without escaping.
-                var getUrl = string.Format("{0}/api/v2/contact?address={1}", AppSettings.ApiUrl, strContact);
+                var getUrl = string.Format("{0}/api/v2/contact?address={1}", AppSettings.ApiUrl, Uri.EscapeDataString(strContact));
 
                 var responseModel = AccountDAL.CheckContact(getUrl, GetCurrentToken().token_encoded);
 
@@ -451,13 +450,13 @@ namespace SolnoRen.BOL.User
 
         /// <summary>
         /// Takes the last two characters of the culture name, e.g. "en-US" gives "US"; a neutral
-        /// culture like "en" gives "en" itself.
+        /// culture like "en" names no country and gives "".
         /// </summary>
         public static string GetCurrentCountryCode()
         {
             var countryCode = "";
             var cultureInfo = CultureInfo.CurrentCulture;
-            if (cultureInfo != null && !string.IsNullOrEmpty(cultureInfo.Name) && cultureInfo.Name.Length >= 2)
+            if (cultureInfo != null && !cultureInfo.IsNeutralCulture && !string.IsNullOrEmpty(cultureInfo.Name) && cultureInfo.Name.Length >= 2)
             {
                 countryCode = cultureInfo.Name.Substring(cultureInfo.Name.Length - 2, 2);
             }

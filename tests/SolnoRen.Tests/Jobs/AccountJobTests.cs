@@ -18,12 +18,14 @@ namespace SolnoRen.Tests.Jobs
         {
             TestSetup.OnUi(() => AppManager.Logout());
             AccountParamsModel accountParams = Me.NewAccountParams();
+            accountParams.display_name = "Me + You & Co";
 
             WebResponseModel response = Me.Create(accountParams);
 
             Assert.Equal(HttpStatusCode.Created, response.StatusCode);
             AccountModel current = Account.GetCurrentAccount();
             Assert.Equal(accountParams.username, current.username);
+            Assert.Equal("Me + You & Co", current.display_name);
             Assert.True(Account.IsValidAccount(current));
             Assert.Equal(60, current.ttl_setting);
             Assert.Equal("1", current.deletehistory_settings);
@@ -40,15 +42,17 @@ namespace SolnoRen.Tests.Jobs
         public void LogInByUsernameAndByPhone()
         {
             AccountParamsModel accountParams = Me.NewAccountParams();
+            accountParams.password = "pa&ss=w+rd%";
             Me.Create(accountParams);
 
             TestSetup.OnUi(() => AppManager.Logout());
             Assert.Null(Account.GetCurrentAccount());
-            Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, accountParams.username, Me.PASSWORD, null).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, accountParams.username, "pa&ss=w+rd%", null).StatusCode);
             Assert.Equal(accountParams.username, Account.GetCurrentAccount().username);
+            Assert.Equal(HttpStatusCode.Unauthorized, Account.Login(AppSettings.ApiKey, accountParams.username, "pa", null).StatusCode);
 
             TestSetup.OnUi(() => AppManager.Logout());
-            Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, "", Me.PASSWORD, accountParams.phone).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, "", "pa&ss=w+rd%", accountParams.phone).StatusCode);
             Assert.Equal(accountParams.username, Account.GetCurrentAccount().username);
 
             Assert.Equal(HttpStatusCode.Unauthorized, Account.Login(AppSettings.ApiKey, accountParams.username, "wrong", null).StatusCode);
@@ -124,12 +128,13 @@ namespace SolnoRen.Tests.Jobs
             AccountParamsModel accountParams = Me.NewAccountParams();
             Me.Create(accountParams);
 
-            Assert.Equal(HttpStatusCode.OK, Account.UpdatePassword("changed-password").StatusCode);
-            Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, accountParams.username, "changed-password", null).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Account.UpdatePassword("changed&pass+word%").StatusCode);
+            Assert.Equal("changed&pass+word%", TestSetup.Store.FindAccount(accountParams.username, null).Password);
+            Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, accountParams.username, "changed&pass+word%", null).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, Account.Login(AppSettings.ApiKey, accountParams.username, Me.PASSWORD, null).StatusCode);
 
             Assert.Equal(HttpStatusCode.OK, Account.ResetPassword(accountParams.username, null).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, Account.Login(AppSettings.ApiKey, accountParams.username, "changed-password", null).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Account.Login(AppSettings.ApiKey, accountParams.username, "changed&pass+word%", null).StatusCode);
             string resetPassword = TestSetup.Store.FindAccount(accountParams.username, null).Password;
             Assert.Equal(HttpStatusCode.OK, Account.Login(AppSettings.ApiKey, accountParams.username, resetPassword, null).StatusCode);
 
