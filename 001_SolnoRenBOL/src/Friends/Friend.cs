@@ -20,8 +20,8 @@ namespace SolnoRen.BOL.Friends
     public class Friend : ILocalStorage
     {
         /// <summary>
-        /// Guards _allFriends while entries are added, removed or saved; reads elsewhere do not
-        /// take this lock.
+        /// Guards _allFriends while entries are added, removed or saved, and while the UI list is
+        /// built; other reads do not take this lock.
         /// </summary>
         private static object _objToLock = new object();
         private static bool _blnBackgroundTimersRunning = false;
@@ -423,24 +423,27 @@ namespace SolnoRen.BOL.Friends
                             {
                                 // Update just the parameters that have changed
                                 FriendModel existingFriend = _allFriends[key];
-                                // Only id, status and display name are copied onto the cached
-                                // entry; the alias and tokens stay as they are.
+                                // Id, status, display name and username are copied onto the
+                                // cached entry; the alias and tokens stay as they are.
                                 existingFriend.id = updatedFriend.id;
                                 existingFriend.status = updatedFriend.status;
                                 existingFriend.friend.display_name = updatedFriend.friend.display_name;
 
-                                // A cached username is only changed here when the server sends
-                                // "none", which blanks it.
+                                // A server "none" blanks the cached username.
                                 if (string.IsNullOrEmpty(updatedFriend.friend.username) == false
                                     && updatedFriend.friend.username.ToLower() == "none")
                                 {
                                     existingFriend.friend.username = "";
                                 }
 
-                                if (!oldNewInviteUsernames.ContainsKey(existingFriend.friend.username))
+                                // A pending phone entry has no username to map from.
+                                if (existingFriend.friend.username != null && !oldNewInviteUsernames.ContainsKey(existingFriend.friend.username))
                                 {
                                     oldNewInviteUsernames.Add(existingFriend.friend.username, updatedFriend.friend.username);
                                 }
+
+                                // The worker has already blanked a "none" from the server.
+                                existingFriend.friend.username = updatedFriend.friend.username;
 
                                 blnUpdated = true;
                             }
@@ -531,40 +534,45 @@ namespace SolnoRen.BOL.Friends
             ObservableCollection<FriendViewModel> friendModels = new ObservableCollection<FriendViewModel>();
             List<FriendViewModel> friendViewModels = new List<FriendViewModel>();
 
-            try
+            // Built under the lock, so an entry added or removed on another thread cannot end
+            // the loop early.
+            lock (_objToLock)
             {
-                foreach (string key in _allFriends.Keys)
+                try
                 {
-                    FriendModel tempFriend = _allFriends[key];
-
-                    string strUsername = GetUsername(tempFriend.friend);
-                    // Pending contacts show the invite text in place of a username.
-                    if (tempFriend.status == "Pending")
+                    foreach (string key in _allFriends.Keys)
                     {
-                        strUsername = string.Format("{0}", Messages.MessageUtility.GetInviteMessageDisplayText());
+                        FriendModel tempFriend = _allFriends[key];
+
+                        string strUsername = GetUsername(tempFriend.friend);
+                        // Pending contacts show the invite text in place of a username.
+                        if (tempFriend.status == "Pending")
+                        {
+                            strUsername = string.Format("{0}", Messages.MessageUtility.GetInviteMessageDisplayText());
+                        }
+
+                        string strAlias = GetAlias(tempFriend);
+
+                        friendViewModels.Add(new FriendViewModel()
+                        {
+                            key = key,
+                            alias = strAlias,
+                            phone = tempFriend.friend.phone,
+                            username = string.Format("({0})", strUsername)
+                        });
                     }
 
-                    string strAlias = GetAlias(tempFriend);
+                    // The order comes from FriendViewModel's own comparison.
+                    friendViewModels.Sort();
 
-                    friendViewModels.Add(new FriendViewModel()
+                    foreach (FriendViewModel friendViewModel in friendViewModels)
                     {
-                        key = key,
-                        alias = strAlias,
-                        phone = tempFriend.friend.phone,
-                        username = string.Format("({0})", strUsername)
-                    });
+                        friendModels.Add(friendViewModel);
+                    }
                 }
-
-                // The order comes from FriendViewModel's own comparison.
-                friendViewModels.Sort();
-
-                foreach (FriendViewModel friendViewModel in friendViewModels)
+                catch (Exception)
                 {
-                    friendModels.Add(friendViewModel);
                 }
-            }
-            catch (Exception)
-            {
             }
 
             return friendModels;
@@ -658,7 +666,10 @@ namespace SolnoRen.BOL.Friends
             // The local entry is removed only when the server answers 204 No Content.
             if (response.StatusCode == HttpStatusCode.NoContent && _allFriends.ContainsKey(friendKey))
             {
-                _allFriends.Remove(friendKey);
+                lock (_objToLock)
+                {
+                    _allFriends.Remove(friendKey);
+                }
                 SaveToStorage();
             }
 
@@ -967,6 +978,12 @@ namespace SolnoRen.BOL.Friends
                 {
                     foreach (string mergeKey in mergeKeys.Keys)
                     {
+                        // Either entry may have been deleted or merged since the worker's scan.
+                        if (!_allFriends.ContainsKey(mergeKey) || !_allFriends.ContainsKey(mergeKeys[mergeKey]))
+                        {
+                            continue;
+                        }
+
                         FriendModel friendFrom = _allFriends[mergeKey];
                         FriendModel friendTo = _allFriends[mergeKeys[mergeKey]];
 

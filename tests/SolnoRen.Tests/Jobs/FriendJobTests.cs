@@ -44,22 +44,29 @@ namespace SolnoRen.Tests.Jobs
         }
 
         [Fact]
-        public void BackgroundSyncAddsServerFriendsAndUpdatesDisplayNamesKeepingTheAlias()
+        public void BackgroundSyncAddsServerFriendsAndUpdatesNamesKeepingTheAlias()
         {
             TestSetup.OnUi(() => AppManager.Logout());
             Me.Create(Me.NewAccountParams());
             OtherPhone sam = OtherPhone.Create("Sam", true);
+            string samKey = sam.MembershipToken;
             OtherPhone.Call(Account.GetCurrentAccount().login_tokens[0].token, HttpMethod.Put, "/api/v2/friend", "friend_username=" + sam.Username, HttpStatusCode.Created);
 
             TestSetup.OnUi(() => AppManager.Init());
-            TestSetup.WaitUntil(() => Friend.GetAllFriends().ContainsKey(sam.MembershipToken));
+            TestSetup.WaitUntil(() => Friend.GetAllFriends().ContainsKey(samKey));
 
-            FriendModel stored = Friend.GetFriendByKey(sam.MembershipToken);
+            FriendModel stored = Friend.GetFriendByKey(samKey);
             Friend.UpdateFriend(new FriendModel { id = stored.id, alias = "Samwise", friend = stored.friend });
             sam.Call(HttpMethod.Put, "/api/v2/account", "display_name=Sam%20Changed", HttpStatusCode.OK);
+            string newUsername = OtherPhone.UniqueName("samuel");
+            lock (TestSetup.Store.Lock)
+            {
+                sam.Account.Username = newUsername;
+            }
 
-            TestSetup.WaitUntil(() => Friend.GetFriendByKey(sam.MembershipToken).friend.display_name == "Sam Changed", 45);
-            Assert.Equal("Samwise", Friend.GetAlias(sam.MembershipToken));
+            TestSetup.WaitUntil(() => Friend.GetFriendByKey(samKey).friend.display_name == "Sam Changed", 45);
+            Assert.Equal(newUsername, Friend.GetFriendByKey(samKey).friend.username);
+            Assert.Equal("Samwise", Friend.GetAlias(samKey));
         }
 
         [Fact]
