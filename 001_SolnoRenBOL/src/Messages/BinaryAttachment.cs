@@ -135,37 +135,40 @@ namespace SolnoRen.BOL.Messages
         {
             BinaryAttachmentModel binaryAttachmentModel = new BinaryAttachmentModel();
 
-            if (messageIdModel.id > 0)
+            lock (_objToLock)
             {
-                if (_viewedPhotos.ContainsKey(messageIdModel.id))
+                if (messageIdModel.id > 0)
                 {
-                    binaryAttachmentModel = _viewedPhotos[messageIdModel.id];
+                    if (_viewedPhotos.ContainsKey(messageIdModel.id))
+                    {
+                        binaryAttachmentModel = _viewedPhotos[messageIdModel.id];
 
-                    if(PhotoViewedHandler != null)
-                    {
-                        PhotoViewedHandler(messageIdModel);
-                    }
-                }
-                else
-                {
-                    // A missing or unreadable file gives a model that is not ready, which falls
-                    // through to a server download.
-                    binaryAttachmentModel = GetAttachmentFromStorage(messageIdModel.id, BinaryAttachmentType.IMAGE, 1);
-                    if (binaryAttachmentModel != null && binaryAttachmentModel.is_attachment_ready == true)
-                    {
-                        if (PhotoViewedHandler != null)
+                        if(PhotoViewedHandler != null)
                         {
                             PhotoViewedHandler(messageIdModel);
                         }
-
-                        // The stored body is encrypted, so it is decrypted into the viewed cache
-                        // and the decrypted copy is returned in place of the raw file model.
-                        AddViewedPhoto(binaryAttachmentModel, true);
-                        binaryAttachmentModel = _viewedPhotos[messageIdModel.id];
                     }
                     else
                     {
-                        LoadServerAttachmentForMessage(messageIdModel);
+                        // A missing or unreadable file gives a model that is not ready, which falls
+                        // through to a server download.
+                        binaryAttachmentModel = GetAttachmentFromStorage(messageIdModel.id, BinaryAttachmentType.IMAGE, 1);
+                        if (binaryAttachmentModel != null && binaryAttachmentModel.is_attachment_ready == true)
+                        {
+                            if (PhotoViewedHandler != null)
+                            {
+                                PhotoViewedHandler(messageIdModel);
+                            }
+
+                            // The stored body is encrypted, so it is decrypted into the viewed cache
+                            // and the decrypted copy is returned in place of the raw file model.
+                            AddViewedPhoto(binaryAttachmentModel, true);
+                            binaryAttachmentModel = _viewedPhotos[messageIdModel.id];
+                        }
+                        else
+                        {
+                            LoadServerAttachmentForMessage(messageIdModel);
+                        }
                     }
                 }
             }
@@ -335,26 +338,30 @@ namespace SolnoRen.BOL.Messages
         /// </summary>
         private static void AddViewedPhoto(BinaryAttachmentModel binaryAttachmentModel, bool blnDecryptBody)
         {
-            if(!_viewedPhotos.ContainsKey(binaryAttachmentModel.message_id))
+            // The viewed cache is shared by the UI thread and the download workers.
+            lock (_objToLock)
             {
-                BinaryAttachmentModel clonedBinaryAttachmentModel = new BinaryAttachmentModel()
+                if(!_viewedPhotos.ContainsKey(binaryAttachmentModel.message_id))
                 {
-                    message_id = binaryAttachmentModel.message_id,
-                    message_key = binaryAttachmentModel.message_key,
-                    binary_mimetype = binaryAttachmentModel.binary_mimetype,
-                    is_attachment_ready = true
-                };
+                    BinaryAttachmentModel clonedBinaryAttachmentModel = new BinaryAttachmentModel()
+                    {
+                        message_id = binaryAttachmentModel.message_id,
+                        message_key = binaryAttachmentModel.message_key,
+                        binary_mimetype = binaryAttachmentModel.binary_mimetype,
+                        is_attachment_ready = true
+                    };
 
-                if (blnDecryptBody)
-                {
-                    clonedBinaryAttachmentModel.binary_message = EncryptionHelper.Instance(Account.GetEncryptionSaltSeed()).AesDecrypt(binaryAttachmentModel.binary_message);
-                }
-                else
-                {
-                    clonedBinaryAttachmentModel.binary_message = binaryAttachmentModel.binary_message;
-                }
+                    if (blnDecryptBody)
+                    {
+                        clonedBinaryAttachmentModel.binary_message = EncryptionHelper.Instance(Account.GetEncryptionSaltSeed()).AesDecrypt(binaryAttachmentModel.binary_message);
+                    }
+                    else
+                    {
+                        clonedBinaryAttachmentModel.binary_message = binaryAttachmentModel.binary_message;
+                    }
 
-                _viewedPhotos.Add(clonedBinaryAttachmentModel.message_id, clonedBinaryAttachmentModel);
+                    _viewedPhotos.Add(clonedBinaryAttachmentModel.message_id, clonedBinaryAttachmentModel);
+                }
             }
         }
 
@@ -406,16 +413,15 @@ namespace SolnoRen.BOL.Messages
             // whose file is already gone stays in the index.
             if (IsolatedStorageHelper.RemoveObjectFromFile(storageKey))
             {
-                if (_allAttachments.ContainsKey(messageId))
+                // The same lock as SaveToStorage, which changes and rewrites the same index.
+                lock (_objToLock)
                 {
-                    // This locks the dictionary itself, not _objToLock, so it does not exclude
-                    // SaveToStorage.
-                    lock (_allAttachments)
+                    if (_allAttachments.ContainsKey(messageId))
                     {
                         _allAttachments.Remove(messageId);
-                    }
 
-                    IsolatedStorageHelper.SaveObjectToFile<Dictionary<long, List<SavedBinaryAttachmentModel>>>(_allAttachments, ALLATTACHMENTS_STORAGEKEY);
+                        IsolatedStorageHelper.SaveObjectToFile<Dictionary<long, List<SavedBinaryAttachmentModel>>>(_allAttachments, ALLATTACHMENTS_STORAGEKEY);
+                    }
                 }
             }
         }
