@@ -354,16 +354,16 @@ namespace SolnoRen.BOL.Messages
         //
         private static void SaveToStorageWorker(object sender, DoWorkEventArgs e)
         {
+            lock (_saveToStorageObjToLock)
+            {
+                // The flag is cleared before the write, so a change made during or after the
+                // write sets it again and is saved by the next pass.
+                _blnSaveToStorageFlag = false;
+            }
+
             lock (_objToLock)
             {
                 IsolatedStorageHelper.SaveObjectToFile<Dictionary<string, List<MessageModel>>>(_allMessages, ALLMESSAGES_STORAGEKEY);
-            }
-
-            lock (_saveToStorageObjToLock)
-            {
-                // The flag is cleared only after the write. A change made during the write may be
-                // cleared with it and wait for the next change to be saved.
-                _blnSaveToStorageFlag = false;
             }
         }
 
@@ -943,35 +943,39 @@ namespace SolnoRen.BOL.Messages
             StringBuilder csvMessageIds = new StringBuilder();
             try
             {
-                foreach (string messageKey in _allMessages.Keys)
+                // Scanned under the lock, so a message sent or merged meanwhile cannot end the pass.
+                lock (_objToLock)
                 {
-                    foreach (MessageModel messageModel in _allMessages[messageKey])
+                    foreach (string messageKey in _allMessages.Keys)
                     {
-                        if (messageModel.direction == "Received")
+                        foreach (MessageModel messageModel in _allMessages[messageKey])
                         {
-                            if (messageStatus == "Delivered")
+                            if (messageModel.direction == "Received")
                             {
-                                // A delivered receipt is sent only for messages delivered on the
-                                // client and not yet on the server, and only if not already read.
-                                // A read receipt covers those.
-                                if (!string.IsNullOrEmpty(messageModel.client_delivered) && messageModel.client_delivered == "1"
-                                        && (string.IsNullOrEmpty(messageModel.server_delivered) || messageModel.server_delivered == "0")
-                                        && messageModel.client_read != "1")
+                                if (messageStatus == "Delivered")
                                 {
-                                    // the received message has been delivered.
-                                    csvMessageIds.Append("&message_id=").Append(messageModel.id.ToString());
-                                    messagesToUpdateDictionary.Add(messageModel.id, new MessageStatusModel() { message_key = messageKey, status = messageStatus });
-                                }
-                            }
-                            else if (messageStatus == "Read")
-                            {
-                                if (!string.IsNullOrEmpty(messageModel.client_read) && messageModel.client_read == "1")
-                                {
-                                    // the received message has been read.
-                                    if (string.IsNullOrEmpty(messageModel.server_read) || messageModel.server_read == "0")
+                                    // A delivered receipt is sent only for messages delivered on the
+                                    // client and not yet on the server, and only if not already read.
+                                    // A read receipt covers those.
+                                    if (!string.IsNullOrEmpty(messageModel.client_delivered) && messageModel.client_delivered == "1"
+                                            && (string.IsNullOrEmpty(messageModel.server_delivered) || messageModel.server_delivered == "0")
+                                            && messageModel.client_read != "1")
                                     {
+                                        // the received message has been delivered.
                                         csvMessageIds.Append("&message_id=").Append(messageModel.id.ToString());
                                         messagesToUpdateDictionary.Add(messageModel.id, new MessageStatusModel() { message_key = messageKey, status = messageStatus });
+                                    }
+                                }
+                                else if (messageStatus == "Read")
+                                {
+                                    if (!string.IsNullOrEmpty(messageModel.client_read) && messageModel.client_read == "1")
+                                    {
+                                        // the received message has been read.
+                                        if (string.IsNullOrEmpty(messageModel.server_read) || messageModel.server_read == "0")
+                                        {
+                                            csvMessageIds.Append("&message_id=").Append(messageModel.id.ToString());
+                                            messagesToUpdateDictionary.Add(messageModel.id, new MessageStatusModel() { message_key = messageKey, status = messageStatus });
+                                        }
                                     }
                                 }
                             }
@@ -1112,33 +1116,37 @@ namespace SolnoRen.BOL.Messages
             StringBuilder csvMessageIds = new StringBuilder();
             try
             {
-                foreach (string messageKey in _allMessages.Keys)
+                // Scanned under the lock, so a message sent or merged meanwhile cannot end the pass.
+                lock (_objToLock)
                 {
-                    foreach (MessageModel messageModel in _allMessages[messageKey])
+                    foreach (string messageKey in _allMessages.Keys)
                     {
-                        if (messageModel.direction == "Sent")
+                        foreach (MessageModel messageModel in _allMessages[messageKey])
                         {
-                            // Only sent messages still "New" or "Delivered" are polled. Read,
-                            // expired, pending and undelivered messages are final as far as this
-                            // poll goes.
-                            if (messageModel.status == "New" || messageModel.status == "Delivered")
+                            if (messageModel.direction == "Sent")
                             {
-                                csvMessageIds.Append("&message_id=").Append(messageModel.id.ToString());
+                                // Only sent messages still "New" or "Delivered" are polled. Read,
+                                // expired, pending and undelivered messages are final as far as this
+                                // poll goes.
+                                if (messageModel.status == "New" || messageModel.status == "Delivered")
+                                {
+                                    csvMessageIds.Append("&message_id=").Append(messageModel.id.ToString());
 
-                                // Each polled id is copied into a fresh model with an empty
-                                // status. The worker writes server results into these copies and
-                                // never into the live conversation lists.
-                                MessageModel keyValMessageModel = new MessageModel() { id = messageModel.id, status = "" };
-                                List<MessageModel> messageList = new List<MessageModel>();
-                                if (messageIdsWithStatus.ContainsKey(messageKey))
-                                {
-                                    messageList = messageIdsWithStatus[messageKey];
+                                    // Each polled id is copied into a fresh model with an empty
+                                    // status. The worker writes server results into these copies and
+                                    // never into the live conversation lists.
+                                    MessageModel keyValMessageModel = new MessageModel() { id = messageModel.id, status = "" };
+                                    List<MessageModel> messageList = new List<MessageModel>();
+                                    if (messageIdsWithStatus.ContainsKey(messageKey))
+                                    {
+                                        messageList = messageIdsWithStatus[messageKey];
+                                    }
+                                    else
+                                    {
+                                        messageIdsWithStatus.Add(messageKey, messageList);
+                                    }
+                                    messageList.Add(keyValMessageModel);
                                 }
-                                else
-                                {
-                                    messageIdsWithStatus.Add(messageKey, messageList);
-                                }
-                                messageList.Add(keyValMessageModel);
                             }
                         }
                     }
@@ -1287,20 +1295,24 @@ namespace SolnoRen.BOL.Messages
             // Cycle through all conversations to expire messages for each conversation.
             try
             {
-                foreach (string messageKey in _allMessages.Keys)
+                // Scanned under the lock, so a message sent or merged meanwhile cannot end the pass.
+                lock (_objToLock)
                 {
-                    List<MessageModel> messages = _allMessages[messageKey];
-                    foreach (MessageModel message in messages)
+                    foreach (string messageKey in _allMessages.Keys)
                     {
-                        // A three-unit grace is added after the expiration date before a message
-                        // counts as expired.
-                        if (MessageHasExpired(message, 3))
+                        List<MessageModel> messages = _allMessages[messageKey];
+                        foreach (MessageModel message in messages)
                         {
-                            if (!expiredMessagesDictionary.ContainsKey(messageKey))
+                            // A three-unit grace is added after the expiration date before a message
+                            // counts as expired.
+                            if (MessageHasExpired(message, 3))
                             {
-                                expiredMessagesDictionary.Add(messageKey, new List<long>());
+                                if (!expiredMessagesDictionary.ContainsKey(messageKey))
+                                {
+                                    expiredMessagesDictionary.Add(messageKey, new List<long>());
+                                }
+                                expiredMessagesDictionary[messageKey].Add(message.id);
                             }
-                            expiredMessagesDictionary[messageKey].Add(message.id);
                         }
                     }
                 }
