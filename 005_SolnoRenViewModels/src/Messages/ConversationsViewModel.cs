@@ -94,15 +94,6 @@ namespace SolnoRen.ViewModels.Messages
         #region Private Methods
         private void Conversation_ConversationUpdatedHandler(ConversationSummaryModel updatedConversation)
         {
-            ConversationSummaryViewModel currentSummaryViewModel = null;
-            foreach (ConversationSummaryViewModel conversationSummaryViewModel in _conversations)
-            {
-                if (conversationSummaryViewModel.message_key == updatedConversation.message_key)
-                {
-                    currentSummaryViewModel = conversationSummaryViewModel;
-                    break;
-                }
-            }
             // The summary is built and formatted, including decryption, off the UI thread so only
             // the cheap list change is dispatched.
             ConversationSummaryViewModel newSummaryViewModel = new ConversationSummaryViewModel(updatedConversation.message_key, updatedConversation);
@@ -115,8 +106,18 @@ namespace SolnoRen.ViewModels.Messages
             {
                 Application.Current.RootVisual.Dispatcher.BeginInvoke(() =>
                 {
-                    // The match was found before dispatch, so Remove is a no-op if the item has
-                    // already left the list; the updated conversation always goes to the top.
+                    // The match is found here, on the UI thread that changes the list, so it sees
+                    // the summary of any earlier update; the updated conversation always goes to
+                    // the top.
+                    ConversationSummaryViewModel currentSummaryViewModel = null;
+                    foreach (ConversationSummaryViewModel conversationSummaryViewModel in _conversations)
+                    {
+                        if (conversationSummaryViewModel.message_key == updatedConversation.message_key)
+                        {
+                            currentSummaryViewModel = conversationSummaryViewModel;
+                            break;
+                        }
+                    }
                     if (currentSummaryViewModel != null)
                     {
                         _conversations.Remove(currentSummaryViewModel);
@@ -234,39 +235,37 @@ namespace SolnoRen.ViewModels.Messages
             // An empty key list does nothing and never touches the dispatcher.
             if (keysToDelete.Count > 0)
             {
-                List<ConversationSummaryViewModel> deleteList = new List<ConversationSummaryViewModel>();
-                foreach (string message_key in keysToDelete)
+                lock (_objToLock)
                 {
-                    // Only the first summary with a given key is taken; a key with no summary is
-                    // skipped.
-                    foreach (ConversationSummaryViewModel conversationSummaryViewModel in _conversations)
+                    Application.Current.RootVisual.Dispatcher.BeginInvoke(() =>
                     {
-                        if (conversationSummaryViewModel.message_key == message_key)
+                        // The summaries are found here, on the UI thread that changes the list.
+                        List<ConversationSummaryViewModel> deleteList = new List<ConversationSummaryViewModel>();
+                        foreach (string message_key in keysToDelete)
                         {
-                            deleteList.Add(conversationSummaryViewModel);
-                            break;
-                        }
-                    }
-                }
-                if (deleteList.Count > 0)
-                {
-                    lock (_objToLock)
-                    {
-                        Application.Current.RootVisual.Dispatcher.BeginInvoke(() =>
-                        {
-                            try
+                            // Only the first summary with a given key is taken; a key with no
+                            // summary is skipped.
+                            foreach (ConversationSummaryViewModel conversationSummaryViewModel in _conversations)
                             {
-                                foreach (ConversationSummaryViewModel conversationSummaryViewModel in deleteList)
+                                if (conversationSummaryViewModel.message_key == message_key)
                                 {
-                                    _conversations.Remove(conversationSummaryViewModel);
+                                    deleteList.Add(conversationSummaryViewModel);
+                                    break;
                                 }
                             }
-                            catch (Exception ex)
+                        }
+                        try
+                        {
+                            foreach (ConversationSummaryViewModel conversationSummaryViewModel in deleteList)
                             {
-                                ex.ToString();
+                                _conversations.Remove(conversationSummaryViewModel);
                             }
-                        });
-                    }
+                        }
+                        catch (Exception ex)
+                        {
+                            ex.ToString();
+                        }
+                    });
                 }
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using SolnoRen.BOL.Friends;
 using SolnoRen.BOL.Messages;
 using SolnoRen.BOL.User;
@@ -114,6 +115,20 @@ namespace SolnoRen.Tests.Jobs
             Assert.Equal("Olive (1)", conversations.Conversations.Single(summary => summary.message_key == olive.MembershipToken).friend_display);
             TestSetup.WaitUntil(() => Me.ServerMessage(id).Status == "Delivered");
             Assert.Equal("{\"" + id + "\":\"Delivered\"}", olive.Call(HttpMethod.Get, "/api/v2/messages/status?message_id=" + id, null, HttpStatusCode.OK));
+
+            // Two replies whose sends both come back while the UI thread is busy: both updates
+            // arrive before the list changes, and the conversation is still listed once.
+            ConversationViewModel conversation = Me.OpenConversation(olive.MembershipToken);
+            TestSetup.OnUi(() =>
+            {
+                Send(conversation, "one", null);
+                Send(conversation, "two", null);
+                Thread.Sleep(3000);
+            });
+            TestSetup.WaitUntil(() => conversation.Messages.Count == 2 && conversation.Messages.All(message => message.id > 0));
+            TestSetup.OnUi(() => { }); // runs after the list changes the updates queued
+            Assert.Single(conversations.Conversations, summary => summary.message_key == olive.MembershipToken);
+            TestSetup.OnUi(() => conversation.Dispose());
             TestSetup.OnUi(() => conversations.Dispose());
         }
 
