@@ -49,12 +49,12 @@ namespace WelriTor.Pages.Views.Messages
         private DispatcherTimer      _contactChosenTimer;
         private PhotoResult          _chosenPhotoResult;
         /// <summary>
-        /// These two fields are static, so they are shared by every Compose instance. A non-empty
-        /// mimetype is what makes SendMessage send a photo instead of text.
-        /// ResetAttachedPhotoToSend is what clears both fields.
+        /// These two fields belong to this page, so a photo attached on a visit that sent nothing
+        /// does not reach a later Compose page. A non-empty mimetype is what makes SendMessage
+        /// send a photo instead of text. ResetAttachedPhotoToSend is what clears both fields.
         /// </summary>
-        private static string        _sendPhotoBinaryMessage;
-        private static string        _sendPhotoBinaryMimetype;
+        private string               _sendPhotoBinaryMessage;
+        private string               _sendPhotoBinaryMimetype;
         /// <summary>
         /// Cleared after a recipient is verified so that the next txtTo.TextChanged does not bring
         /// the "done" button back. The handler sets it to true again after that one event, so any

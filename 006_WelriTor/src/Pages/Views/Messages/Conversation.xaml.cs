@@ -42,13 +42,14 @@ namespace WelriTor.Pages.Views.Messages
         private DispatcherTimer _selectedShowPhotoTapAndHoldTimer = null;
         private DispatcherTimer _selectedPhotoProcessTimer;
         private DispatcherTimer _selectedAttachmentExpirationTimer;
+        private DispatcherTimer _deleteErrorTimer;
         private PhotoResult _chosenPhotoResult;
         /// <summary>
-        /// These two fields are static, so a pending photo attachment is shared by every instance
-        /// of this page. An empty mimetype means no photo is attached.
+        /// These two fields belong to this page, so a photo attached and not sent does not reach
+        /// a later conversation page. An empty mimetype means no photo is attached.
         /// </summary>
-        private static string _sendPhotoBinaryMessage;
-        private static string _sendPhotoBinaryMimetype;
+        private string _sendPhotoBinaryMessage;
+        private string _sendPhotoBinaryMimetype;
         private CameraCaptureTask _cameraCaptureTask;
         private PhotoChooserTask _photoChooserTask;
         private ApplicationBarIconButton _appBarCancelAttachment;
@@ -290,6 +291,8 @@ namespace WelriTor.Pages.Views.Messages
                 _popup.Child = new ModalDialogWindow();
                 ((ModalDialogWindow)_popup.Child).SetModalText("Deleting conversation");
                 _popup.IsOpen = true;
+                // Only a back press during this delete may keep the page here.
+                _blnDisableGoBack = false;
 
                 // Run a background worker thread to delete server messages with friend
                 BackgroundWorker bw = new BackgroundWorker();
@@ -310,9 +313,9 @@ namespace WelriTor.Pages.Views.Messages
 
         private void DeleteMessagesCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // e.Result is a bool only when DeleteMessagesWorker finished without throwing. If the
-            // worker throws, e.Result itself throws when it is read.
-            bool messagesDeleted = (bool)e.Result;
+            // e.Result is a bool only when DeleteMessagesWorker finished without throwing; a
+            // worker that threw counts as a failed delete.
+            bool messagesDeleted = e.Error == null && (bool)e.Result;
 
             if (_popup != null)
             {
@@ -345,13 +348,17 @@ namespace WelriTor.Pages.Views.Messages
             ((ModalDialogWindow)_popup.Child).SetModalText("Error deleting conversation");
             _popup.IsOpen = true;
 
-            // This loop keeps the UI thread busy for 3 seconds, for example now + 30,000,000
-            // ticks. No rendering or input is processed until it ends.
-            long ticks = DateTime.Now.AddSeconds(3).Ticks;
-            do
-            {
-            }
-            while (DateTime.Now.Ticks < ticks);
+            // A timer closes the error after 3 seconds, so the UI thread renders it meanwhile.
+            _deleteErrorTimer = new DispatcherTimer();
+            _deleteErrorTimer.Interval = TimeSpan.FromSeconds(3);
+            _deleteErrorTimer.Tick += new EventHandler(_deleteErrorTimer_Tick);
+            _deleteErrorTimer.Start();
+        }
+
+        void _deleteErrorTimer_Tick(object sender, EventArgs e)
+        {
+            _deleteErrorTimer.Stop();
+            _deleteErrorTimer = null;
 
             if (_popup != null)
             {
