@@ -437,6 +437,7 @@ namespace WelriTor.Pages.Views.Friends
             }
             else
             {
+                appBarSaveFriend.IsEnabled = true;
                 txtResults.Text = "There was an error adding the requested friend.  Please try again later.";
             }
 

@@ -196,8 +196,8 @@ namespace WelriTor.Pages.Views.Friends
         }
 
         /// <summary>
-        /// The status code is not checked here, so the popup closes the same way whether the update
-        /// succeeded or failed.
+        /// Any status but 200 shows the error text. The popup is then closed and the back-key flag
+        /// cleared, as after a delete.
         /// </summary>
         void bw_DoWorkUpdateFriendCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -205,12 +205,17 @@ namespace WelriTor.Pages.Views.Friends
 
             switch (rFriend.StatusCode)
             {
+                case HttpStatusCode.OK: //200
+                    break;
                 default:
+                    txtResults.Text = "There was an error updating the requested friend.  Please try again later.";
                     break;
             }
 
             if (_popup != null)
                 _popup.IsOpen = false;
+
+            _blnDisableGoBack = false;
         }
 
         #endregion
