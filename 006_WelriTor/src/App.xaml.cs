@@ -130,9 +130,9 @@ namespace WelriTor
         private void ShowErrorPage(Exception ex)
         {
             // The exception is handed to the error page through a static, and the root frame is
-            // pointed at it.
+            // pointed at it; RootFrame exists before the first navigation makes it RootVisual.
             ShowError.ShowException = ex;
-            var dummyFrame = (PhoneApplicationFrame)App.Current.RootVisual;
+            var dummyFrame = RootFrame;
             dummyFrame.Source = new Uri("/Error", UriKind.Relative);
         }
 

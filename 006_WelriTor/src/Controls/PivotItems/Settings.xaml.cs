@@ -272,10 +272,14 @@ namespace WelriTor.Controls.PivotItems
 
         private void ShowNotificationUpdateModal()
         {
-            this._popup.Child = new Controls.Utility.ModalDialogWindow();
-            ((Controls.Utility.ModalDialogWindow)this._popup.Child).SetModalText("Updating Notification Settings");
-            this._popup.IsOpen = true;
-            this.btnDummyFocusBottom.Focus();
+            // Unload drops the popup when the tab is left while the save runs.
+            if (this._popup != null)
+            {
+                this._popup.Child = new Controls.Utility.ModalDialogWindow();
+                ((Controls.Utility.ModalDialogWindow)this._popup.Child).SetModalText("Updating Notification Settings");
+                this._popup.IsOpen = true;
+                this.btnDummyFocusBottom.Focus();
+            }
         }
 
         private void NotificationManager_AccountNotificationTokenUpdatedHandler(WebResponseModel responseModel)

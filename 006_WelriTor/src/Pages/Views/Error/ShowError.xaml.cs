@@ -41,7 +41,7 @@ namespace WelriTor.Pages.Views.Error
                 string temp = string.Empty;
                 // In the constructor the navigation context may not be filled in yet, so the
                 // static exception is the fallback source.
-                if (!this.NavigationContext.QueryString.TryGetValue("errorToShow", out temp))
+                if (this.NavigationContext == null || !this.NavigationContext.QueryString.TryGetValue("errorToShow", out temp))
                 {
                     //Store in property as back up
                     if (ShowException != null)
