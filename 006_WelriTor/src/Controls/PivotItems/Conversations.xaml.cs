@@ -146,7 +146,13 @@ namespace WelriTor.Controls.PivotItems
 
         private void appBarSyncMessages_Click(object sender, EventArgs e)
         {
-            // Throws if Load found no valid account, because the view model was never set.
+            // Load sets no view model when it finds no valid account, and then there is nothing
+            // to sync.
+            if (this._conversationsViewModel == null)
+            {
+                return;
+            }
+
             this._conversationsViewModel.RefreshMessages();
 
             _popup = new Popup();
